@@ -1,0 +1,90 @@
+using Microsoft.Xrm.Sdk;
+using ALVORIA.Configuration;
+using System;
+
+namespace ALVORIA.AE.Storage.Annotations
+{
+    public class PreUpdateAnnotation : IPlugin
+    {
+        public PreUpdateAnnotation()
+        {
+        }
+
+        public void Execute(IServiceProvider serviceProvider)
+        { new WorkerPlugin(serviceProvider, ExecutePlugin); }
+
+        public void ExecutePlugin(WorkerPlugin inWP)
+        {
+            var me = "AEPreUpdateAnnotation";
+
+            if (!inWP.PluginManager.EnableCascadeDelete)
+            {
+                inWP.PluginManager.Information(me, "Cascade delete is disabled; aborting PreUpdateAnnotation plugin...");
+                return;
+            }
+
+            try
+            {
+                var crmObjectUpdate = inWP.PluginManager.GetProxyFromInputParameters<AnnotationProxy>("Target");
+
+                if (crmObjectUpdate != null
+                    && string.IsNullOrWhiteSpace(crmObjectUpdate.FileName))
+                {
+                    var crmObjectPriorTask = inWP.PluginManager.GetProxyFromPreEntityImage<AnnotationProxy>("AEPreUpdateAnnotation");
+
+                    if (!string.IsNullOrEmpty(crmObjectPriorTask.FileName))
+                    {
+                        if (!string.IsNullOrEmpty(crmObjectPriorTask.Body))
+                            return;
+
+                        if (!crmObjectUpdate.CrmObject.Contains("layout"))
+                        {
+                            var differentFilename = crmObjectPriorTask.CrmObject.GetAttributeValue<string>("filename") != crmObjectUpdate.CrmObject.GetAttributeValue<string>("filename");
+                            var differentFilesize = crmObjectPriorTask.CrmObject.GetAttributeValue<string>("filesize") != crmObjectUpdate.CrmObject.GetAttributeValue<string>("filesize");
+
+                            if (differentFilename || differentFilesize)
+                            {
+                                inWP.PluginManager.Information(me, "File name or size is changing, will not delete blob...");
+                                if (differentFilename)
+                                {
+                                    inWP.PluginManager.Information(me, "Prior File Name: " + crmObjectPriorTask.CrmObject.GetAttributeValue<string>("filename"));
+                                    inWP.PluginManager.Information(me, "New File Name: " + crmObjectUpdate.CrmObject.GetAttributeValue<string>("filename"));
+                                }
+                                if (differentFilesize)
+                                {
+                                    inWP.PluginManager.Information(me, "Prior File Size: " + crmObjectPriorTask.CrmObject.GetAttributeValue<string>("filesize"));
+                                    inWP.PluginManager.Information(me, "New File Size: " + crmObjectUpdate.CrmObject.GetAttributeValue<string>("filesize"));
+                                }
+
+                                return;
+                            }
+                            else
+                            {
+                                inWP.PluginManager.Information(me, "Cascade delete on UPDATE: " + crmObjectPriorTask.FileName);
+                                var objectId = crmObjectPriorTask.ObjectId;
+                                inWP.PluginManager.ABSRestManager.DeleteBlob(crmObjectPriorTask.BlobContainer, crmObjectPriorTask.BlobName);
+
+                                inWP.PluginManager.Information(me, "blob DELETED...");
+                            }
+                        }
+                        else
+                        {
+                            inWP.PluginManager.Information(me, "Updating Layout field; will not delete blob... ObjectId : " + crmObjectUpdate?.CrmObject?.Id + "/" + crmObjectUpdate?.CrmObject?.LogicalName);
+                        }
+                    }
+                    else
+                    {
+                        inWP.PluginManager.Information(me, "If already deleted/removed blob -and- object, exit...");
+                    }
+                }
+            }
+            catch(Exception ex)
+            {
+                inWP.PluginManager.Error(me, ex);
+
+                if (inWP.PluginManager.ThrowOnCascadeDeleteFailure)
+                    throw;
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ALVORIA.CrmDataProvider.Interfaces
+{
+	public interface IRESTable
+	{
+		string RestExpression { get; }
+	}
+}
