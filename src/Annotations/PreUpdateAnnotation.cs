@@ -40,7 +40,7 @@ namespace ALVORIA.AE.Storage.Annotations
                         if (!crmObjectUpdate.CrmObject.Contains("layout"))
                         {
                             var differentFilename = crmObjectPriorTask.CrmObject.GetAttributeValue<string>("filename") != crmObjectUpdate.CrmObject.GetAttributeValue<string>("filename");
-                            var differentFilesize = crmObjectPriorTask.CrmObject.GetAttributeValue<string>("filesize") != crmObjectUpdate.CrmObject.GetAttributeValue<string>("filesize");
+                            var differentFilesize = crmObjectPriorTask.CrmObject.GetAttributeValue<int>("filesize") != crmObjectUpdate.CrmObject.GetAttributeValue<int>("filesize");
 
                             if (differentFilename || differentFilesize)
                             {
@@ -52,8 +52,8 @@ namespace ALVORIA.AE.Storage.Annotations
                                 }
                                 if (differentFilesize)
                                 {
-                                    inWP.PluginManager.Information(me, "Prior File Size: " + crmObjectPriorTask.CrmObject.GetAttributeValue<string>("filesize"));
-                                    inWP.PluginManager.Information(me, "New File Size: " + crmObjectUpdate.CrmObject.GetAttributeValue<string>("filesize"));
+                                    inWP.PluginManager.Information(me, "Prior File Size: " + crmObjectPriorTask.CrmObject.GetAttributeValue<int>("filesize"));
+                                    inWP.PluginManager.Information(me, "New File Size: " + crmObjectUpdate.CrmObject.GetAttributeValue<int>("filesize"));
                                 }
 
                                 return;

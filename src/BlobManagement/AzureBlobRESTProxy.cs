@@ -27,7 +27,9 @@ namespace ALVORIA.BlobManagement
             OnTrace?.Invoke(inMethod, inMessage);
         }
 
-        public string EndPoint { get { return string.Format("https://{0}.blob.core.windows.net", ABSAccountName); } }
+        private string _endPoint;
+        public string EndPoint { get { return _endPoint ?? string.Format("https://{0}.blob.core.windows.net", ABSAccountName); } }
+        internal void EndPoint_(string s) { _endPoint = s; }
         protected bool IsTableStorage { get; set; } = false;
 
         private string _absSasKey;

@@ -23,7 +23,7 @@ namespace ALVORIA.AE.Storage.Emails
 
         public void ExecutePlugin(WorkerPlugin inWP)
         {
-            inWP.ExecuteRetrieve<ActivityMimeAttachmentProxy>("AEPostActivityMimeAttachmentRetrieve", "activitymimeattachment");
+            inWP.ExecuteRetrieve<ActivityMimeAttachmentProxy>("AEPostActivityMimeAttachmentRetrieve", "BusinessEntity");
         }
     }
 
@@ -34,7 +34,7 @@ namespace ALVORIA.AE.Storage.Emails
 
         public void ExecutePlugin(WorkerPlugin inWP)
         {
-            inWP.ExecuteRetrieveMultiple<ActivityMimeAttachmentProxy>("AEPostActivityMimeAttachmentRetrieveMultiple", "activitymimeattachment");
+            inWP.ExecuteRetrieveMultiple<ActivityMimeAttachmentProxy>("AEPostActivityMimeAttachmentRetrieveMultiple", "BusinessEntityCollection");
         }
     }
 }

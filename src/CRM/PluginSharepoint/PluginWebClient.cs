@@ -86,7 +86,7 @@ namespace ALVORIA.PluginSharepoint
             return result;
         }
 
-        public static string RetrieveToken(string envelope, StringBuilder tracer)
+        public static string RetrieveToken(string envelope, StringBuilder tracer, string inSTS = office365STS)
         {
             tracer?.AppendLine("RetrieveToken");
             try
@@ -95,7 +95,7 @@ namespace ALVORIA.PluginSharepoint
                 using (PluginWebClient spoWebClient = new PluginWebClient(tracer))
                 {
                     spoWebClient.ContentType = "text/xml; charset=utf-8";
-                    var resultString = spoWebClient.UploadString(office365STS, envelope);
+                    var resultString = spoWebClient.UploadString(inSTS, envelope);
                     tracer?.AppendLine("RetrieveToken Length: " + resultString.Length);
                     return resultString;
                 }

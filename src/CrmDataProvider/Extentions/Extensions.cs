@@ -163,6 +163,11 @@ namespace System
 
         }
 
+        public static byte[] ConvertBase64StringToByteArray(string inBase64)
+        {
+            return Convert.FromBase64String(inBase64);
+        }
+
         public static string ToDbgDateTime(this long baseValue)
         {
             return new System.DateTime(baseValue).ToString("ddMMyyyy-hhmmss");

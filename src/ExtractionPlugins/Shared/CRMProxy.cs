@@ -87,6 +87,8 @@ namespace ALVORIA.Configuration
 
         public virtual EntityReference RegardingObjectId => ObjectId;
 
+        public ExecutionHistory executionHistory => PluginManagement.ExecutionHistory;
+
         public string GetBlobContainerForType(string regardingType)
         {
             if (PluginManagement.ExcludedEntities.Contains(regardingType ?? "null"))

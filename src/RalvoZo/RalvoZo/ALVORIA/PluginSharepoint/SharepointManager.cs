@@ -94,6 +94,11 @@ namespace ALVORIA.PluginSharepoint
             _sharepointRedirects = value;
         }
 
+        internal void SetSTS(string value)
+        {
+            _adfs.STS = value;
+        }
+
         #region Internal Properties
 		private string inSharePointConfiguration
         {
@@ -493,7 +498,7 @@ namespace ALVORIA.PluginSharepoint
                 }
 
                 //deleting item
-                string check = this.inServerName.TrimEnd(new[] { '/' }) + @"/_api/contextinfo";
+                string check = this.inServerName.TrimEnd(new[] { '/' }) + @"/_api/web/GetFileByServerRelativeUrl('{0}')";
                 string relativeUrlToDelete = @"/" + inUrl.Substring(this.inServerName.Length).TrimStart(new[] { '/' });
                 check = string.Format(check, relativeUrlToDelete);
                 Uri restUrl = new Uri(check.Replace("&Version=1", string.Empty).Replace("&Source=%2FContributionFolders%2FDefault.aspx", string.Empty));

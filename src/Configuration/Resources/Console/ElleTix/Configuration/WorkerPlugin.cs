@@ -20,11 +20,15 @@ namespace ALVORIA.Configuration
     {
         private Action<WorkerPlugin> _ExecutePluginHandler;
 
-        public WorkerPlugin(IServiceProvider context, Action<WorkerPlugin> inExecuteWorkerPlugin) : base(context)
+        public WorkerPlugin(IServiceProvider context, Action<WorkerPlugin> inExecuteWorkerPlugin) : this(context, inExecuteWorkerPlugin, false) { }
+
+        /// <param name="inTopLevelOnly">the handler runs for top-level calls (depth 1) only</param>
+        public WorkerPlugin(IServiceProvider context, Action<WorkerPlugin> inExecuteWorkerPlugin, bool inTopLevelOnly) : base(context)
         {
             this.PluginManager.Information("RTB Entrance -> " + this.ExecutePluginHandler);
             this.ExecutePluginHandler_hSetter(inExecuteWorkerPlugin);
-            this.ExecutePlugin();
+            if (!inTopLevelOnly || this.PluginManager.Context.Depth <= 1)
+                this.ExecutePlugin();
             this.PluginManager.Information("RTB Exit");
         }
 
@@ -448,7 +452,7 @@ namespace ALVORIA.Configuration
                         }
                         else
                         {
-                            this.PluginManager.Information(pluginName: crmProxyObject.executionHistory.InPluginName, information: "RTB Exit Excluded:" + crmProxyObject?.CrmObject?.Id + " " + crmProxyObject?.CrmObject?.LogicalName);
+                            this.PluginManager.Information(inMethod: crmProxyObject.executionHistory.InPluginName, inMsg: "RTB Exit Excluded:" + crmProxyObject?.CrmObject?.Id + " " + crmProxyObject?.CrmObject?.LogicalName);
                         }
                     }
                     Task.WaitAll(backgroundTasks.ToArray());

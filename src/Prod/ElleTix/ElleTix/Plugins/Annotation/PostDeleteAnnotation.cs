@@ -11,7 +11,7 @@ namespace ALVORIA.AE.Storage.Annotations
         }
         public void ExecutePlugin(WorkerPlugin inWP)
         {
-            inWP.ExecuteDelete<AnnotationProxy>("new_AEAnnotationID", "new_AEAnnotationIDName", "new_aeannotationid");
+            inWP.ExecuteDelete<AnnotationProxy>("new_AEAnnotationID", "Target", "new_aeannotationid");
         }
     }
 }

@@ -14,7 +14,7 @@ namespace ALVORIA.AE.Storage.Annotations
 
             if (inWP.PluginManager.Context.Depth <= 1)
             {
-                inWP.ExecuteRetrieve<AnnotationProxy>("new_AEAnnotationIDName", "new_aeannotationid");
+                inWP.ExecuteRetrieve<AnnotationProxy>("new_AEAnnotationIDName", "BusinessEntity");
             }
         }
     }

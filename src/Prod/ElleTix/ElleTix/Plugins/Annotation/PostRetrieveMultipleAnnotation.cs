@@ -13,7 +13,7 @@ namespace ALVORIA.AE.Storage.Annotations
         {
             if (inWP.PluginManager.Context.Depth <= 1)
             {
-                inWP.ExecuteRetrieveMultiple<AnnotationProxy>("new_AEAnnotationIDName", "new_aeannotationid");
+                inWP.ExecuteRetrieveMultiple<AnnotationProxy>("new_AEAnnotationIDName", "BusinessEntityCollection");
 
             }
         }
