@@ -20,6 +20,16 @@ start_azurite() {
   wait_for_port 10000
 }
 
+# The SharePoint stand-in on 127.0.0.1:18080 (user spuser / sppassword, app client spclient / spsecret), files in .sharepoint/.
+start_sharepoint() {
+  listening 18080 && return 0
+  mkdir -p "$ROOT/.sharepoint"
+  mono "$ROOT/stubs/SharePoint/bin/Debug/net48/SharePoint.exe" --port 18080 --folder "$ROOT/.sharepoint/files" \
+    > "$ROOT/.sharepoint/sharepoint.log" 2>&1 &
+  STARTED_PIDS+=($!)
+  wait_for_port 18080
+}
+
 # Azurite closes its port on SIGTERM but does not always exit: it gets SIGKILL after a short wait.
 stop_started() {
   for pid in "${STARTED_PIDS[@]}"; do

@@ -1,6 +1,8 @@
 using CrmHost;
 using Microsoft.Xrm.Sdk;
 using System;
+using System.Collections.Generic;
+using System.Text;
 using System.IO;
 using System.Net;
 
@@ -13,7 +15,8 @@ namespace ALVORIA.Tests
         public const string Sas = "?sv=2019-12-12&ss=b&srt=sco&sp=rwdlacup&se=2099-01-01T00%3A00%3A00Z&spr=https%2Chttp&sig=1Rm5wThYJ%2B9O3reZjoD96zOFKbXWPdcwqjm3DfVxYAQ%3D";
         private readonly string _path = Path.GetTempFileName();
 
-        public Crm(bool cascadeDelete = true)
+        /// <param name="settings">Name=value pairs beside (or in place of) the Azurite ones, for both products</param>
+        public Crm(params string[] settings)
         {
             File.Delete(_path);
             Store = new RecordStore(_path);
@@ -21,13 +24,13 @@ namespace ALVORIA.Tests
             foreach (var product in new[] { "RTB.Configuration", "AEP" })
             {
                 var id = Store.Create(new Entity("alvoria_product") { ["alvoria_name"] = product, ["statecode"] = new OptionSetValue(0) });
-                Setting(id, "ABSAccountName", "devstoreaccount1");
-                Setting(id, "ABSSasKey", Sas);
-                Setting(id, "ABSEndPoint", Endpoint);
-                Setting(id, "BlobContainerNotes", "account=notes");
-                Setting(id, "BlobContainerAttachments", "account=attachments");
-                Setting(id, "DefaultBlobContainer", "notes");
-                Setting(id, "EnableCascadeDelete", cascadeDelete ? "true" : "false");
+                var values = new Dictionary<string, string>
+                {
+                    ["ABSAccountName"] = "devstoreaccount1", ["ABSSasKey"] = Sas, ["ABSEndPoint"] = Endpoint, ["BlobContainerNotes"] = "account=notes",
+                    ["BlobContainerAttachments"] = "account=attachments", ["DefaultBlobContainer"] = "notes", ["EnableCascadeDelete"] = "true",
+                };
+                foreach (var setting in settings) values[setting.Split('=')[0]] = setting.Substring(setting.IndexOf('=') + 1);
+                foreach (var value in values) Setting(id, value.Key, value.Value);
             }
             Account = Store.Create(new Entity("account") { ["name"] = "Contoso" });
             foreach (var container in new[] { "notes", "attachments" })
@@ -62,6 +65,21 @@ namespace ALVORIA.Tests
             var attachment = Store.Create(new Entity("activitymimeattachment") { ["filename"] = "offer.pdf.identifier", ["objectid"] = new EntityReference("email", email) });
             PutBlob("attachments", attachment + "-offer.pdf.identifier", file);
             return attachment;
+        }
+
+        /// <summary>The manager the plug-ins get, for a product of this CRM.</summary>
+        public ExtractionManagement.ExtractionPluginManagement Manager(string product = "RTB.Configuration")
+        {
+            var trace = new TextTracingService(Trace);
+            var manager = new ExtractionManagement.ExtractionPluginManagement(new PluginServiceProvider(new RemoteExecutionContext { Depth = 1 }, trace, new ServiceFactory(Store, trace, 1)));
+            manager.ProductName = product;
+            return manager;
+        }
+
+        /// <summary>A SharePoint link as an extracted record's body holds it (base64 of UTF-16 text, the address after "-----").</summary>
+        public static string Link(string url)
+        {
+            return Convert.ToBase64String(Encoding.Unicode.GetBytes("SharePoint link-----\r\n" + url + "\r\nContent-Type: application/octet-stream"));
         }
 
         public static void PutBlob(string container, string blob, byte[] content)

@@ -59,7 +59,7 @@ namespace ALVORIA.Tests
         [InlineData(false)]
         public void Delete_removes_the_blob_only_when_cascade_delete_is_on(bool cascadeDelete)
         {
-            using (var crm = new Crm(cascadeDelete))
+            using (var crm = new Crm("EnableCascadeDelete=" + cascadeDelete))
             {
                 var note = crm.ExtractedNote(File);
                 crm.Service.Delete("annotation", note);
@@ -84,7 +84,7 @@ namespace ALVORIA.Tests
         [InlineData(true, "layout", "Updating Layout field; will not delete blob")]
         public void Update_rules_keep_the_blob(bool cascadeDelete, string attribute, string trace)
         {
-            using (var crm = new Crm(cascadeDelete))
+            using (var crm = new Crm("EnableCascadeDelete=" + cascadeDelete))
             {
                 var note = crm.ExtractedNote(File);
                 crm.Service.Update(new Entity("annotation", note) { [attribute] = "x" });

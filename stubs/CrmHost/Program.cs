@@ -41,6 +41,11 @@ values: text, int:5, bool:true, option:0, guid:GUID, date:2026-01-31T10:00:00Z, 
                 Run(service, rest[0], rest[1], rest.Skip(2).ToArray());
                 return 0;
             }
+            catch (IndexOutOfRangeException)
+            {
+                Console.Error.WriteLine("Error: missing arguments" + Environment.NewLine + Usage);
+                return 2;
+            }
             catch (Exception e)
             {
                 for (; e != null; e = e.InnerException)

@@ -167,6 +167,8 @@ namespace ALVORIA.PluginSharepoint
 
         public void SetHeader(string inKey, string inValue)
         {
+            if (string.Equals(inKey, "Content-Length", StringComparison.OrdinalIgnoreCase))
+                return; // restricted: WebClient sets it from the body, and the request refuses it as a header
             if (Headers.AllKeys.Contains(inKey))
                 Headers[inKey] = inValue;
             else

@@ -16,7 +16,7 @@ namespace ALVORIA.PluginSharepoint
             webClient.SetHeader("Accept", "application/atom+xml");
 
             XDocument responseDoc = XDocument.Parse(webClient.UploadString(fileInfoUri, string.Empty));
-            XNamespace ns = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
+            XNamespace ns = "http://schemas.microsoft.com/ado/2007/08/dataservices";
 
             var digest = responseDoc.Descendants(ns + "FormDigestValue").First();
             return digest.Value;

@@ -514,6 +514,7 @@ namespace ALVORIA.PluginBase
 
                 if (tmpFilter.Conditions.Count > 0)
                 {
+                    tmpFilter.FilterOperator = LogicalOperator.And; // a name is excluded by any one of them
                     return (tmpFilter);
                 }
 
