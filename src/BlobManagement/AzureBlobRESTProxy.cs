@@ -114,8 +114,6 @@ namespace ALVORIA.BlobManagement
             {
                 Trace("CreateRestRequest", "Request Body was not NULL...");
 
-                request.Headers.Add("Content-Length", "0");
-
                 var bodyBytes = System.Text.Encoding.ASCII.GetBytes(requestBody.ToString());
 
                 using (Stream stream = request.GetRequestStream())
@@ -176,8 +174,6 @@ namespace ALVORIA.BlobManagement
             if (!string.IsNullOrEmpty(requestBody))
             {
                 Trace("CreateRestRequest", "Request Body was not NULL...");
-
-                request.Headers.Add("Content-Length", "0");
 
                 var bodyBytes = System.Convert.FromBase64String(requestBody);
 

@@ -118,7 +118,7 @@ namespace System
             // We don't want to run the ternary operator (if statement) unnecessarily per iteration  
 
             int currentOccurence = 1;
-            int indexOfOccurence = 0;
+            int indexOfOccurence = -1;
 
             // Don't want to run the if statement 4 times if we don't have to  
             if (caseSensitive)
