@@ -14,5 +14,11 @@ namespace ALVORIA.Tests
         {
             Assert.Equal(DateTime.Parse(local), DateTime.Parse(utc).ConvertFromUTC(code));
         }
+
+        [Fact]
+        public void A_standard_name_that_is_no_windows_zone_is_not_found()
+        {
+            Assert.Throws<TimeZoneNotFoundException>(() => DateTime.UtcNow.ConvertFromUTC(135));
+        }
     }
 }

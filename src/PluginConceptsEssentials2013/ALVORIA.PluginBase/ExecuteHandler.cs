@@ -5,45 +5,49 @@ namespace ALVORIA.PluginBase
     using System.Activities;
 
     /// <summary>
-    /// Base of a plug-in's worker: creates its PluginManagement of type T for the product it names.
+    /// What the workers of plug-ins and workflow activities share: their PluginManagement of type T, for the product they name.
     /// </summary>
-    public abstract class ExecuteHandler<T> where T : PluginManagement
+    public abstract class HandlerBase<T> where T : PluginManagement
     {
-        protected ExecuteHandler(IServiceProvider serviceProvider)
-        {
-            PluginManager = PluginManagement.PluginManagementFactory<T>(serviceProvider, ProductName, IsConfiguration)
-                ?? throw new InvalidPluginExecutionException("Unable to initialize " + typeof(T).Name);
-            PluginManager.ProductName = ProductName;
-            PluginManager.IsConfigurationPlugin = IsConfiguration;
-        }
-
-        public T PluginManager { get; }
+        public T PluginManager { get; private set; }
 
         public abstract string ProductName { get; }
 
         public abstract bool IsConfiguration { get; }
+
+        /// <summary>
+        /// Takes the manager PluginManagementFactory made and gives it this handler's product, which the factory does not pass on.
+        /// </summary>
+        protected void SetPluginManager(T inPluginManager)
+        {
+            PluginManager = inPluginManager ?? throw new InvalidPluginExecutionException("Unable to initialize " + typeof(T).Name);
+            PluginManager.ProductName = ProductName;
+            PluginManager.IsConfigurationPlugin = IsConfiguration;
+        }
+    }
+
+    /// <summary>
+    /// Base of a plug-in's worker.
+    /// </summary>
+    public abstract class ExecuteHandler<T> : HandlerBase<T> where T : PluginManagement
+    {
+        protected ExecuteHandler(IServiceProvider serviceProvider)
+        {
+            SetPluginManager(PluginManagement.PluginManagementFactory<T>(serviceProvider, ProductName, IsConfiguration));
+        }
 
         public abstract void ExecutePlugin();
     }
 
     /// <summary>
-    /// Base of a workflow activity's worker: creates its PluginManagement of type T for the product it names.
+    /// Base of a workflow activity's worker.
     /// </summary>
-    public abstract class ExecuteWorkflowHandler<T> where T : PluginManagement
+    public abstract class ExecuteWorkflowHandler<T> : HandlerBase<T> where T : PluginManagement
     {
         protected ExecuteWorkflowHandler(CodeActivityContext context)
         {
-            PluginManager = PluginManagement.PluginManagementFactory<T>(context, ProductName, IsConfiguration)
-                ?? throw new InvalidPluginExecutionException("Unable to initialize " + typeof(T).Name);
-            PluginManager.ProductName = ProductName;
-            PluginManager.IsConfigurationPlugin = IsConfiguration;
+            SetPluginManager(PluginManagement.PluginManagementFactory<T>(context, ProductName, IsConfiguration));
         }
-
-        public T PluginManager { get; }
-
-        public abstract string ProductName { get; }
-
-        public abstract bool IsConfiguration { get; }
 
         public abstract void ExecuteWorkflow();
     }
