@@ -169,7 +169,8 @@ namespace ALVORIA.Tests
             Assert.Equal("cba", "abc".ReverseString());
             Assert.Equal("http://h/a/b", "http://h/".CombineAsUrl("/a/", "b"));
             Assert.Equal("café!", @"caf\u00e9!".DecodeFromUtf8AsUnicode());
-            Assert.Equal(Environment.GetEnvironmentVariable("HOME") + "/x", "%HOME%/x".ExpandEnvironmentVariables());
+            Environment.SetEnvironmentVariable("ALVORIA_TEST_DIR", "/data");
+            Assert.Equal("/data/x", "%ALVORIA_TEST_DIR%/x".ExpandEnvironmentVariables());
             Assert.Equal(new byte[] { 1, 2 }, System.Extensions.ConvertBase64StringToByteArray("AQI="));
             var table = new EntityCollection(new List<Entity> { new Entity("account") { ["owner"] = new EntityReference("user", Guid.NewGuid()) { Name = "Ann" }, ["state"] = new OptionSetValue(1) } }).ToDataTable();
             Assert.Equal("Ann", table.Rows[0]["owner"]);
