@@ -41,9 +41,10 @@ namespace ALVORIA.ExtractionManagement
                 if (_absRestManager == null)
                 {
                     var manager = new ABSRestManager(this["ABSAccountName"], this["ABSSasKey"]);
-                    if (!string.IsNullOrEmpty(this["ABSEndPoint"]))
+                    var endPoint = this["ABSEndPoint"];
+                    if (!string.IsNullOrEmpty(endPoint))
                     {
-                        manager.EndPoint_(this["ABSEndPoint"].TrimEnd('/'));
+                        manager.EndPoint_(endPoint.TrimEnd('/'));
                     }
                     manager.OnTrace += Information;
                     _absRestManager = manager;
@@ -65,9 +66,10 @@ namespace ALVORIA.ExtractionManagement
                             this["SharePointRelyingPartyTrustIdentifiers"], this["SharePointEnvelope"], this["SharePointJWT"], this["SharePointThrowOnDeleteError"], this["EnableCascadeDelete"], this["ThrowOnCascadeDeleteFailure"]);
                     manager.OnTrace += Information;
                     manager.SetSharepointRedirects(GetMap("SharepointRedirects"));
-                    if (!string.IsNullOrEmpty(this["SharePointSTS"]))
+                    var sts = this["SharePointSTS"];
+                    if (!string.IsNullOrEmpty(sts))
                     {
-                        manager.SetSTS(this["SharePointSTS"]);
+                        manager.SetSTS(sts);
                     }
                     _sharepointManager = manager;
                 }
