@@ -157,22 +157,23 @@ namespace CrmHost
             return query;
         }
 
+        private static readonly Dictionary<string, ConditionOperator> FetchOperators = new Dictionary<string, ConditionOperator>
+        {
+            ["eq"] = ConditionOperator.Equal, ["ne"] = ConditionOperator.NotEqual, ["neq"] = ConditionOperator.NotEqual,
+            ["like"] = ConditionOperator.Like, ["not-like"] = ConditionOperator.NotLike,
+        };
+
         private static FilterExpression FromFetchFilter(XElement element)
         {
             var filter = new FilterExpression((string)element.Attribute("type") == "or" ? LogicalOperator.Or : LogicalOperator.And);
             foreach (var condition in element.Elements("condition"))
             {
-                var operators = new Dictionary<string, ConditionOperator>
-                {
-                    ["eq"] = ConditionOperator.Equal, ["ne"] = ConditionOperator.NotEqual, ["neq"] = ConditionOperator.NotEqual,
-                    ["like"] = ConditionOperator.Like, ["not-like"] = ConditionOperator.NotLike,
-                };
                 var name = (string)condition.Attribute("operator");
-                if (!operators.ContainsKey(name))
+                if (!FetchOperators.ContainsKey(name))
                 {
                     throw new NotSupportedException($"FetchXML operator {name} is not supported by the host stand-in");
                 }
-                filter.AddCondition((string)condition.Attribute("attribute"), operators[name], (string)condition.Attribute("value"));
+                filter.AddCondition((string)condition.Attribute("attribute"), FetchOperators[name], (string)condition.Attribute("value"));
             }
             foreach (var child in element.Elements("filter"))
             {
