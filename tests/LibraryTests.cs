@@ -32,11 +32,11 @@ namespace ALVORIA.Tests
                 var metadata = new SortedList<string, string> { ["x-ms-meta-attachmentid"] = "42" };
 
                 Assert.True(abs.PutBlob("notes", "lib-string.txt", Convert.ToBase64String(Encoding.UTF8.GetBytes("from base64")), out var address, metadata));
-                Assert.True(abs.PutBlob("notes", "lib-builder.txt", new StringBuilder("from builder"), out _));
+                Assert.True(abs.PutBlob("notes", "lib-builder.txt", new StringBuilder("from büilder"), out _));
                 Assert.Equal(Crm.Endpoint + "/notes/lib-string.txt", address);
                 Assert.Equal("42", abs.GetBlobProperties("notes", "lib-string.txt")["x-ms-meta-attachmentid"]);
                 Assert.Equal("from base64", Encoding.UTF8.GetString(abs.GetBlob("notes", "lib-string.txt")));
-                Assert.Equal("from builder", Encoding.UTF8.GetString(abs.GetBlob("notes", "lib-builder.txt")));
+                Assert.Equal("from büilder", Encoding.UTF8.GetString(abs.GetBlob("notes", "lib-builder.txt")));
                 Assert.True(abs.DeleteBlob("notes", "lib-string.txt"));
                 Assert.False(abs.DeleteBlob("notes", "lib-string.txt"));
             }
@@ -48,10 +48,10 @@ namespace ALVORIA.Tests
             using (var crm = new Crm())
             {
                 var abs = crm.Manager().ABSRestManager;
-                var request = abs.CreateRestRequestStringBuilder("PUT", "/notes/lib-helper.txt", new StringBuilder("helper"), new SortedList<string, string> { ["x-ms-blob-type"] = "BlockBlob" });
+                var request = abs.CreateRestRequestStringBuilder("PUT", "/notes/lib-helper.txt", new StringBuilder("hélper"), new SortedList<string, string> { ["x-ms-blob-type"] = "BlockBlob" });
                 request.GetResponse().Dispose();
 
-                Assert.Equal("helper", Encoding.UTF8.GetString(abs.GetBlob("notes", "lib-helper.txt")));
+                Assert.Equal("hélper", Encoding.UTF8.GetString(abs.GetBlob("notes", "lib-helper.txt")));
                 Assert.Matches("^x-ms-blob-type:BlockBlob\nx-ms-date:[^\n]+\nx-ms-version:2014-02-14\n$", abs.GetCanonicalizedHeaders(request));
                 Assert.Equal("/acc/notes/a.txt\ncomp:metadata\nrestype:container", abs.GetCanonicalizedResource(new Uri("http://h/notes/a.txt?restype=container&comp=metadata"), "acc"));
             }
@@ -68,11 +68,12 @@ namespace ALVORIA.Tests
         }
 
         [Theory]
-        [InlineData("report.pdf", "report%20x.pdf", "report%20x.pdf")]
-        [InlineData("report.pdf.._.", "default", "report.pdf.._.")]
-        public void GetFileNameSizeDecoded_keeps_plain_names_as_given(string fileName, string defaultName, string expected)
+        [InlineData("report.pdf", "report%20x.pdf", "report%20x.pdf", 0)]
+        [InlineData("report.pdf.._.", "default", "report.pdf", 0)]
+        [InlineData("report.pdf.1234.._.", "default", "report.pdf", 1234)]
+        public void GetFileNameSizeDecoded_keeps_plain_names_and_reads_the_size_suffix(string fileName, string defaultName, string expected, int size)
         {
-            Assert.Equal(Tuple.Create(expected, 0), ABSRestManager.GetFileNameSizeDecoded(fileName, defaultName));
+            Assert.Equal(Tuple.Create(expected, size), ABSRestManager.GetFileNameSizeDecoded(fileName, defaultName));
         }
     }
 
@@ -91,6 +92,7 @@ namespace ALVORIA.Tests
                 Assert.True(setting.Update());
                 var manager = crm.Manager();
                 Assert.Equal("8", manager["RetrieveMultipleThreshold"]);
+                Assert.Equal("fallback", manager.GetValue("Missing", "fallback"));
                 Assert.True(manager.HasSettings);
                 Assert.False(new PluginSetting { Name = "orphan", Value = "1" }.Update());
             }
@@ -133,9 +135,10 @@ namespace ALVORIA.Tests
         }
 
         [Theory]
-        [InlineData("<p>no marker</p>", "RTB No potential modifiedOn or createdOn to revert match found")]
-        [InlineData("<p title=\"RTB Execute method called for email\">x</p>", "RTB Snapshot Time is not present in the match Snipit, exit")]
-        public void RestoreEmailModifiedOn_reads_the_snapshot_marker_of_the_body(string body, string trace)
+        [InlineData("<p>no marker</p>", "RTB No potential modifiedOn or createdOn to revert match found", 0)]
+        [InlineData("<p title=\"RTB Execute method called for email\">x</p>", "RTB Snapshot Time is not present in the match Snipit, exit", 0)]
+        [InlineData("<p title=\"RTB Execute method called for email snapshottime 638000000000000000\">x</p>", "revert success", 638000000000000000)]
+        public void RestoreEmailModifiedOn_reads_the_snapshot_marker_of_the_body(string body, string trace, long snapshotTicks)
         {
             using (var crm = new Crm())
             {
@@ -144,7 +147,7 @@ namespace ALVORIA.Tests
                 context.InputParameters["Target"] = new Entity("emailbody", Guid.NewGuid()) { ["body"] = body, ["modifiedon"] = modifiedOn };
                 RunWorker(crm, context, wp => wp.RestoreEmailModifiedOn<EmailBodyProxy>("test", "Target"));
                 Assert.Contains(trace, crm.Trace.ToString());
-                Assert.Equal(modifiedOn, ((Entity)context.InputParameters["Target"])["modifiedon"]);
+                Assert.Equal(snapshotTicks > 0 ? new DateTime(snapshotTicks, DateTimeKind.Utc) : modifiedOn, ((Entity)context.InputParameters["Target"])["modifiedon"]);
             }
         }
     }
@@ -161,6 +164,7 @@ namespace ALVORIA.Tests
         {
             Assert.Equal("ab\n", "añb\n".UtfToAscii());
             Assert.Equal(" x", new Uri("http://h/p?a=1&b=%20x").ParseQueryString()["b"]);
+            Assert.Equal(new[] { "", "b=c" }, new[] { "flag", "a" }.Select(new Uri("http://h/p?flag&a=b=c").ParseQueryString().Get));
             Assert.Equal("abc", "abc".StringAsGuid().GuidAsString());
             Assert.True(3.5m.IsNumber());
             Assert.False("3".IsNumber());
@@ -169,12 +173,17 @@ namespace ALVORIA.Tests
             Assert.Equal("cba", "abc".ReverseString());
             Assert.Equal("http://h/a/b", "http://h/".CombineAsUrl("/a/", "b"));
             Assert.Equal("café!", @"caf\u00e9!".DecodeFromUtf8AsUnicode());
+            Assert.Equal(@"useré C:\temp\u12", @"user\u00e9 C:\temp\u12".DecodeFromUtf8AsUnicode());
             Environment.SetEnvironmentVariable("ALVORIA_TEST_DIR", "/data");
             Assert.Equal("/data/x", "%ALVORIA_TEST_DIR%/x".ExpandEnvironmentVariables());
             Assert.Equal(new byte[] { 1, 2 }, System.Extensions.ConvertBase64StringToByteArray("AQI="));
-            var table = new EntityCollection(new List<Entity> { new Entity("account") { ["owner"] = new EntityReference("user", Guid.NewGuid()) { Name = "Ann" }, ["state"] = new OptionSetValue(1) } }).ToDataTable();
+            var table = new EntityCollection(new List<Entity> { new Entity("account") { ["owner"] = new EntityReference("user", Guid.NewGuid()) { Name = "Ann" }, ["state"] = new OptionSetValue(1),
+                ["c.owner"] = new AliasedValue("contact", "owner", new EntityReference("user", Guid.NewGuid()) { Name = "Bo" }), ["c.state"] = new AliasedValue("contact", "state", null), ["note"] = null } }).ToDataTable();
             Assert.Equal("Ann", table.Rows[0]["owner"]);
             Assert.Equal("1", table.Rows[0]["state"]);
+            Assert.Equal("Bo", table.Rows[0]["c.owner"]);
+            Assert.Equal(DBNull.Value, table.Rows[0]["c.state"]);
+            Assert.Equal(DBNull.Value, table.Rows[0]["note"]);
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace ALVORIA.AE.Storage.Workflows
                 if (inSource.LogicalName == "email")
                 {
                     crmSchemaName = "activitymimeattachment";
-                    crmObjectId = "regardingobjectid";
+                    crmObjectId = "objectid";
                     crmBodyField = "body";
                     weCondition = new ConditionExpression("objectid", ConditionOperator.Equal, inSource.Id);
                 }

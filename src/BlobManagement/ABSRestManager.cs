@@ -258,7 +258,7 @@ namespace ALVORIA.BlobManagement
                 request.ContentType = "application/octet-stream";
 
                 // Process the body
-                var body = System.Text.Encoding.ASCII.GetBytes(content.ToString());
+                var body = System.Text.Encoding.UTF8.GetBytes(content.ToString());
                 request.ContentLength = body.Length;
 
                 using (var stream = request.GetRequestStream())
@@ -316,7 +316,7 @@ namespace ALVORIA.BlobManagement
 
             try
             {
-                string[] splitName = inFileName.Split('.');
+                string[] splitName = inFileName.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (splitName.Length > 2)
                 {
@@ -324,7 +324,7 @@ namespace ALVORIA.BlobManagement
                     {
                         if (int.TryParse(splitName[splitName.Length - 2], out parsedFileSize) == true)
                         {
-                            inFileName = inFileName.Substring(0, inFileName.Length - 2 - splitName[splitName.Length - 1].Length - splitName[splitName.Length - 2].Length);
+                            inFileName = inFileName.Substring(0, inFileName.Length - 4 - splitName[splitName.Length - 1].Length - splitName[splitName.Length - 2].Length);
 
                         }
                         else

@@ -114,7 +114,7 @@ namespace ALVORIA.BlobManagement
             {
                 Trace("CreateRestRequest", "Request Body was not NULL...");
 
-                var bodyBytes = System.Text.Encoding.ASCII.GetBytes(requestBody.ToString());
+                var bodyBytes = System.Text.Encoding.UTF8.GetBytes(requestBody.ToString());
 
                 using (Stream stream = request.GetRequestStream())
                 {

@@ -1,6 +1,6 @@
 // Stand-in for a SharePoint site and its sign-in: a small REST server (HttpListener) keeping its files in a folder.
 // It answers what the plug-in assembly calls: _api/contextinfo, GetFolderByServerRelativeUrl, folders/add, Files/add,
-// GetFileByServerRelativeUrl (X-HTTP-Method DELETE, $value) and plain file GETs, behind three sign-ins:
+// GetFileByServerRelativeUrl (X-HTTP-Method DELETE, refused at any other address; $value) and plain file GETs, behind three sign-ins:
 // user and password (Basic), the claims sign-in (extSTS.srf token -> _forms/default.aspx?wa=wsignin1.0 -> FedAuth/rtFa
 // cookies) and app-only (oauth2/token for a client id and secret, announced in a Bearer 401 challenge).
 using System;
@@ -74,6 +74,12 @@ namespace SharePointStandIn
         {
             var path = Uri.UnescapeDataString(request.Url.AbsolutePath);
             var body = ReadBody(request);
+            if (request.HttpMethod == "POST" && string.Equals(request.Headers["X-HTTP-Method"], "DELETE", StringComparison.OrdinalIgnoreCase)
+                && !Regex.IsMatch(path, @"/_api/web/GetFileByServerRelativeUrl\('.*'\)$", RegexOptions.IgnoreCase))
+            {
+                Send(response, 405, "text/plain", "The HTTP method 'DELETE' cannot be used on " + path);
+                return;
+            }
 
             if (path.EndsWith("/extSTS.srf", StringComparison.OrdinalIgnoreCase))
             {

@@ -38,10 +38,10 @@ namespace System
 
             return
             !string.IsNullOrWhiteSpace(uri.Query) ?
-            uri.Query.Remove(0, 1).Split('&').Select(p => p.Split('=')).Aggregate(kvp,
+            uri.Query.Remove(0, 1).Split('&').Select(p => p.Split(new[] { '=' }, 2)).Aggregate(kvp,
                   (s, item) =>
                   {
-                      s.Add(item[0], WebUtility.UrlDecode(item[1]));
+                      s.Add(item[0], item.Length > 1 ? WebUtility.UrlDecode(item[1]) : string.Empty);
                       return s;
                   })
                  : kvp;
@@ -290,18 +290,20 @@ namespace System
             if (string.IsNullOrEmpty(utf8String)) return utf8String;
             if (!utf8String.Contains(@"\")) return utf8String;
 
+            bool afterBackslash = false;
             foreach (var splintered in utf8String.Split(new char[] { '\\' }))
             {
-                if (splintered.StartsWith("u"))
+                int rebuiltUnicode;
+                if (afterBackslash && splintered.StartsWith("u") && splintered.Length >= 5 && int.TryParse(splintered.Substring(1, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out rebuiltUnicode))
                 {
-                    var rebuiltUnicode = Convert.ToInt32(splintered.Substring(1, 4), 16);
                     rolledOutString += ((char)rebuiltUnicode).ToString();
                     rolledOutString += splintered.Substring(5);
                 }
                 else
                 {
-                    rolledOutString += splintered;
+                    rolledOutString += (afterBackslash ? @"\" : string.Empty) + splintered;
                 }
+                afterBackslash = true;
             }
 
             return rolledOutString;
@@ -335,7 +337,7 @@ namespace System
                     {
                         table.Columns.Add(key, Type.GetType("System.String"));
                     }
-                    row[columnName] = value;
+                    row[columnName] = (object)value ?? DBNull.Value;
                 }
                 table.Rows.Add(row);
             }
@@ -354,9 +356,9 @@ namespace System
                 return ((Microsoft.Xrm.Sdk.Money)value).Value.ToString();
 
             if (value is Microsoft.Xrm.Sdk.AliasedValue)
-                return ((Microsoft.Xrm.Sdk.AliasedValue)value).Value.ToString();
+                return AttributeValueToString(((Microsoft.Xrm.Sdk.AliasedValue)value).Value);
 
-            return value.ToString();
+            return value?.ToString();
         }
 
 

@@ -382,7 +382,7 @@ namespace ALVORIA.PluginBase
             catch
             {
             } //Return Default
-            return (default(T));
+            return (inDefaultValue);
         }
 
         private void ReadSettings()

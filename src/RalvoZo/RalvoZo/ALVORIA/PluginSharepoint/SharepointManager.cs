@@ -595,7 +595,6 @@ namespace ALVORIA.PluginSharepoint
             }
 
             var pluginWP = new PluginWebClient(new StringBuilder(), cookies, credentialsForSP, null);
-            pluginWP.SetHeader("X-HTTP-Method", "DELETE");
             if (!string.IsNullOrEmpty(this.clientId))
             {
                 pluginWP.SetHeader("X-RequestDigest", arrayToken);

@@ -249,12 +249,12 @@ namespace ALVORIA.Configuration
                         int trueIndex = proxyObject.Body.IndexOf("\"", ixOf + matchOn.Length, StringComparison.OrdinalIgnoreCase);
                         if (trueIndex > -1)
                         {
-                            string matchSnipit = proxyObject.Body.Substring(ixOf, trueIndex - ixOf);
+                            string matchSnipit = proxyObject.Body.Substring(ixOf, trueIndex - ixOf + 1);
                             this.PluginManager.Information(inPluginName + " RTB Match Snipit: " + matchSnipit);
                             int posOf = matchSnipit.ToLower().IndexOf("snapshottime");
                             if (posOf > -1)
                             {
-                                posOf += 11;
+                                posOf += 12;
                                 int posEnd = matchSnipit.IndexOf("\"", posOf + 12);
                                 if (posEnd > -1)
                                 {
