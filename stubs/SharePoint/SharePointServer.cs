@@ -74,8 +74,8 @@ namespace SharePointStandIn
         {
             var path = Uri.UnescapeDataString(request.Url.AbsolutePath);
             var body = ReadBody(request);
-            if (request.HttpMethod == "POST" && string.Equals(request.Headers["X-HTTP-Method"], "DELETE", StringComparison.OrdinalIgnoreCase)
-                && !Regex.IsMatch(path, @"/_api/web/GetFileByServerRelativeUrl\('.*'\)$", RegexOptions.IgnoreCase))
+            var deleting = request.HttpMethod == "POST" && string.Equals(request.Headers["X-HTTP-Method"], "DELETE", StringComparison.OrdinalIgnoreCase);
+            if (deleting && !Regex.IsMatch(path, @"/_api/web/GetFileByServerRelativeUrl\('.*'\)$", RegexOptions.IgnoreCase))
             {
                 Send(response, 405, "text/plain", "The HTTP method 'DELETE' cannot be used on " + path);
                 return;
@@ -124,7 +124,7 @@ namespace SharePointStandIn
             if ((match = Regex.Match(path, @"/_api/web/GetFileByServerRelativeUrl\('(.*)'\)(/\$value)?$", RegexOptions.IgnoreCase)).Success)
             {
                 var file = Resolve(match.Groups[1].Value);
-                if (request.HttpMethod == "POST" && string.Equals(request.Headers["X-HTTP-Method"], "DELETE", StringComparison.OrdinalIgnoreCase))
+                if (deleting)
                 {
                     if (!File.Exists(file)) throw new FileNotFoundException("File Not Found.");
                     File.Delete(file);
