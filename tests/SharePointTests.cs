@@ -115,10 +115,10 @@ namespace ALVORIA.Tests
         [InlineData("SharePoint")]
         public void Body_in_a_note_document_body_envelope_comes_back(string extractionType)
         {
-            Crm.PutBlob("notes", "enveloped.txt", Encoding.UTF8.GetBytes("enveloped"));
             var reference = extractionType == "Blob" ? Crm.Endpoint + "/notes/enveloped.txt" : Crm.Link(_sharePoint.Put("enveloped.txt", "enveloped"));
             using (var crm = new Crm(_sharePoint.Settings("envelope").Concat(new[] { "RevertableExtractionType=" + extractionType }).ToArray()))
             {
+                Crm.PutBlob("notes", "enveloped.txt", Encoding.UTF8.GetBytes("enveloped"));
                 var body = Convert.ToBase64String(Encoding.Unicode.GetBytes("{\"note_document_body\":\"" + reference + "\"}"));
                 var note = crm.Store.Create(new Entity("annotation") { ["filename"] = "enveloped.txt.identifier", ["documentbody"] = body });
                 Assert.Equal("enveloped", Text(crm.Service.Retrieve("annotation", note, new ColumnSet(true))["documentbody"]));
