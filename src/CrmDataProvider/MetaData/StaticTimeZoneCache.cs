@@ -33,10 +33,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
         {
             _timeZoneCachedDefinitions.Add(256, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226599551),
-                timezonedefinitionid = new Guid(n.cg(1226599607)),
+                userinterfacename = TimeZoneStrings.Get(1226599551),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226599607)),
                 timezonecode = 256,
-                standardname = n.cg(1226599660),
+                standardname = TimeZoneStrings.Get(1226599660),
                 retiredorder = 1,
                 daylightname = string.Empty,
             }
@@ -44,10 +44,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(55, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226600208),
-                timezonedefinitionid = new Guid(n.cg(1226600281)),
+                userinterfacename = TimeZoneStrings.Get(1226600208),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226600281)),
                 timezonecode = 55,
-                standardname = n.cg(1226600334),
+                standardname = TimeZoneStrings.Get(1226600334),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -55,10 +55,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(85, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226600367),
-                timezonedefinitionid = new Guid(n.cg(1226600427)),
+                userinterfacename = TimeZoneStrings.Get(1226600367),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226600427)),
                 timezonecode = 85,
-                standardname = n.cg(1226599936),
+                standardname = TimeZoneStrings.Get(1226599936),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -66,10 +66,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(180, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226599976),
-                timezonedefinitionid = new Guid(n.cg(1226600001)),
+                userinterfacename = TimeZoneStrings.Get(1226599976),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226600001)),
                 timezonecode = 180,
-                standardname = n.cg(1226600054),
+                standardname = TimeZoneStrings.Get(1226600054),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -77,10 +77,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(158, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226600085),
-                timezonedefinitionid = new Guid(n.cg(1226600123)),
+                userinterfacename = TimeZoneStrings.Get(1226600085),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226600123)),
                 timezonecode = 158,
-                standardname = n.cg(1226600144),
+                standardname = TimeZoneStrings.Get(1226600144),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -88,10 +88,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(196, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226600181),
-                timezonedefinitionid = new Guid(n.cg(1226598685)),
+                userinterfacename = TimeZoneStrings.Get(1226600181),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226598685)),
                 timezonecode = 196,
-                standardname = n.cg(1226598706),
+                standardname = TimeZoneStrings.Get(1226598706),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -99,10 +99,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(29, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226598739),
-                timezonedefinitionid = new Guid(n.cg(1226598813)),
+                userinterfacename = TimeZoneStrings.Get(1226598739),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226598813)),
                 timezonecode = 29,
-                standardname = n.cg(1226598834),
+                standardname = TimeZoneStrings.Get(1226598834),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -110,10 +110,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(165, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226598893),
-                timezonedefinitionid = new Guid(n.cg(1226598409)),
+                userinterfacename = TimeZoneStrings.Get(1226598893),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226598409)),
                 timezonecode = 165,
-                standardname = n.cg(1226598462),
+                standardname = TimeZoneStrings.Get(1226598462),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -121,10 +121,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(131, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226598466),
-                timezonedefinitionid = new Guid(n.cg(1226598505)),
+                userinterfacename = TimeZoneStrings.Get(1226598466),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226598505)),
                 timezonecode = 131,
-                standardname = n.cg(1226598558),
+                standardname = TimeZoneStrings.Get(1226598558),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -132,10 +132,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(92, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226598590),
-                timezonedefinitionid = new Guid(n.cg(1226598615)),
+                userinterfacename = TimeZoneStrings.Get(1226598590),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226598615)),
                 timezonecode = 92,
-                standardname = n.cg(1226599180),
+                standardname = TimeZoneStrings.Get(1226599180),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -143,10 +143,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(255, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226599170),
-                timezonedefinitionid = new Guid(n.cg(1226599220)),
+                userinterfacename = TimeZoneStrings.Get(1226599170),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226599220)),
                 timezonecode = 255,
-                standardname = n.cg(1226599273),
+                standardname = TimeZoneStrings.Get(1226599273),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -154,10 +154,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(260, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226599305),
-                timezonedefinitionid = new Guid(n.cg(1226599342)),
+                userinterfacename = TimeZoneStrings.Get(1226599305),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226599342)),
                 timezonecode = 260,
-                standardname = n.cg(1226599363),
+                standardname = TimeZoneStrings.Get(1226599363),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -165,10 +165,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(83, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226599394),
-                timezonedefinitionid = new Guid(n.cg(1226598913)),
+                userinterfacename = TimeZoneStrings.Get(1226599394),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226598913)),
                 timezonecode = 83,
-                standardname = n.cg(1226598966),
+                standardname = TimeZoneStrings.Get(1226598966),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -176,10 +176,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(279, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226598999),
-                timezonedefinitionid = new Guid(n.cg(1226599025)),
+                userinterfacename = TimeZoneStrings.Get(1226598999),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226599025)),
                 timezonecode = 279,
-                standardname = n.cg(1226599078),
+                standardname = TimeZoneStrings.Get(1226599078),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -187,10 +187,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(105, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226599116),
-                timezonedefinitionid = new Guid(n.cg(1226599158)),
+                userinterfacename = TimeZoneStrings.Get(1226599116),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226599158)),
                 timezonecode = 105,
-                standardname = n.cg(1226597675),
+                standardname = TimeZoneStrings.Get(1226597675),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -198,10 +198,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(290, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597711),
-                timezonedefinitionid = new Guid(n.cg(1226597736)),
+                userinterfacename = TimeZoneStrings.Get(1226597711),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597736)),
                 timezonecode = 290,
-                standardname = n.cg(1226597789),
+                standardname = TimeZoneStrings.Get(1226597789),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -209,10 +209,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(115, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597821),
-                timezonedefinitionid = new Guid(n.cg(1226597825)),
+                userinterfacename = TimeZoneStrings.Get(1226597821),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597825)),
                 timezonecode = 115,
-                standardname = n.cg(1226597878),
+                standardname = TimeZoneStrings.Get(1226597878),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -220,10 +220,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(130, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597400),
-                timezonedefinitionid = new Guid(n.cg(1226597428)),
+                userinterfacename = TimeZoneStrings.Get(1226597400),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597428)),
                 timezonecode = 130,
-                standardname = n.cg(1226597481),
+                standardname = TimeZoneStrings.Get(1226597481),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -231,10 +231,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(300, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597489),
-                timezonedefinitionid = new Guid(n.cg(1226597524)),
+                userinterfacename = TimeZoneStrings.Get(1226597489),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597524)),
                 timezonecode = 300,
-                standardname = n.cg(1226597577),
+                standardname = TimeZoneStrings.Get(1226597577),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -242,10 +242,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(265, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597615),
-                timezonedefinitionid = new Guid(n.cg(1226597622)),
+                userinterfacename = TimeZoneStrings.Get(1226597615),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597622)),
                 timezonecode = 265,
-                standardname = n.cg(1226598187),
+                standardname = TimeZoneStrings.Get(1226598187),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -253,10 +253,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(172, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226598222),
-                timezonedefinitionid = new Guid(n.cg(1226598225)),
+                userinterfacename = TimeZoneStrings.Get(1226598222),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226598225)),
                 timezonecode = 172,
-                standardname = n.cg(1226598278),
+                standardname = TimeZoneStrings.Get(1226598278),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -264,10 +264,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(201, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226598312),
-                timezonedefinitionid = new Guid(n.cg(1226598338)),
+                userinterfacename = TimeZoneStrings.Get(1226598312),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226598338)),
                 timezonecode = 201,
-                standardname = n.cg(1226598391),
+                standardname = TimeZoneStrings.Get(1226598391),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -275,10 +275,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(60, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597907),
-                timezonedefinitionid = new Guid(n.cg(1226597940)),
+                userinterfacename = TimeZoneStrings.Get(1226597907),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597940)),
                 timezonecode = 60,
-                standardname = n.cg(1226597993),
+                standardname = TimeZoneStrings.Get(1226597993),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -286,10 +286,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(160, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226598024),
-                timezonedefinitionid = new Guid(n.cg(1226598063)),
+                userinterfacename = TimeZoneStrings.Get(1226598024),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226598063)),
                 timezonecode = 160,
-                standardname = n.cg(1226598084),
+                standardname = TimeZoneStrings.Get(1226598084),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -297,10 +297,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(210, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226598123),
-                timezonedefinitionid = new Guid(n.cg(1226596627)),
+                userinterfacename = TimeZoneStrings.Get(1226598123),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596627)),
                 timezonecode = 210,
-                standardname = n.cg(1226596680),
+                standardname = TimeZoneStrings.Get(1226596680),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -308,10 +308,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(129, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226596718),
-                timezonedefinitionid = new Guid(n.cg(1226596726)),
+                userinterfacename = TimeZoneStrings.Get(1226596718),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596726)),
                 timezonecode = 129,
-                standardname = n.cg(1226596779),
+                standardname = TimeZoneStrings.Get(1226596779),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -319,10 +319,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(174, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226596784),
-                timezonedefinitionid = new Guid(n.cg(1226596838)),
+                userinterfacename = TimeZoneStrings.Get(1226596784),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596838)),
                 timezonecode = 174,
-                standardname = n.cg(1226596379),
+                standardname = TimeZoneStrings.Get(1226596379),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -330,10 +330,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(33, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226596386),
-                timezonedefinitionid = new Guid(n.cg(1226596416)),
+                userinterfacename = TimeZoneStrings.Get(1226596386),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596416)),
                 timezonecode = 33,
-                standardname = n.cg(1226596469),
+                standardname = TimeZoneStrings.Get(1226596469),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -341,10 +341,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(207, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226596497),
-                timezonedefinitionid = new Guid(n.cg(1226596555)),
+                userinterfacename = TimeZoneStrings.Get(1226596497),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596555)),
                 timezonecode = 207,
-                standardname = n.cg(1226596576),
+                standardname = TimeZoneStrings.Get(1226596576),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -352,10 +352,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(6, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597121),
-                timezonedefinitionid = new Guid(n.cg(1226597169)),
+                userinterfacename = TimeZoneStrings.Get(1226597121),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597169)),
                 timezonecode = 6,
-                standardname = n.cg(1226597222),
+                standardname = TimeZoneStrings.Get(1226597222),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -363,10 +363,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(100, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597241),
-                timezonedefinitionid = new Guid(n.cg(1226597286)),
+                userinterfacename = TimeZoneStrings.Get(1226597241),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597286)),
                 timezonecode = 100,
-                standardname = n.cg(1226597339),
+                standardname = TimeZoneStrings.Get(1226597339),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -374,10 +374,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(45, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597366),
-                timezonedefinitionid = new Guid(n.cg(1226596900)),
+                userinterfacename = TimeZoneStrings.Get(1226597366),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596900)),
                 timezonecode = 45,
-                standardname = n.cg(1226596953),
+                standardname = TimeZoneStrings.Get(1226596953),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -385,10 +385,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(240, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226596986),
-                timezonedefinitionid = new Guid(n.cg(1226597016)),
+                userinterfacename = TimeZoneStrings.Get(1226596986),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597016)),
                 timezonecode = 240,
-                standardname = n.cg(1226597069),
+                standardname = TimeZoneStrings.Get(1226597069),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -396,10 +396,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(170, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226597073),
-                timezonedefinitionid = new Guid(n.cg(1226597111)),
+                userinterfacename = TimeZoneStrings.Get(1226597073),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226597111)),
                 timezonecode = 170,
-                standardname = n.cg(1226595628),
+                standardname = TimeZoneStrings.Get(1226595628),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -407,10 +407,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(235, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226595663),
-                timezonedefinitionid = new Guid(n.cg(1226595687)),
+                userinterfacename = TimeZoneStrings.Get(1226595663),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226595687)),
                 timezonecode = 235,
-                standardname = n.cg(1226595740),
+                standardname = TimeZoneStrings.Get(1226595740),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -418,10 +418,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(275, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226595746),
-                timezonedefinitionid = new Guid(n.cg(1226595805)),
+                userinterfacename = TimeZoneStrings.Get(1226595746),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226595805)),
                 timezonecode = 275,
-                standardname = n.cg(1226595826),
+                standardname = TimeZoneStrings.Get(1226595826),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -429,10 +429,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(285, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226595345),
-                timezonedefinitionid = new Guid(n.cg(1226595386)),
+                userinterfacename = TimeZoneStrings.Get(1226595345),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226595386)),
                 timezonecode = 285,
-                standardname = n.cg(1226595439),
+                standardname = TimeZoneStrings.Get(1226595439),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -440,10 +440,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(175, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226595446),
-                timezonedefinitionid = new Guid(n.cg(1226595486)),
+                userinterfacename = TimeZoneStrings.Get(1226595446),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226595486)),
                 timezonecode = 175,
-                standardname = n.cg(1226595507),
+                standardname = TimeZoneStrings.Get(1226595507),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -451,10 +451,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(35, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226595539),
-                timezonedefinitionid = new Guid(n.cg(1226596102)),
+                userinterfacename = TimeZoneStrings.Get(1226595539),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596102)),
                 timezonecode = 35,
-                standardname = n.cg(1226596155),
+                standardname = TimeZoneStrings.Get(1226596155),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -462,10 +462,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(270, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226596191),
-                timezonedefinitionid = new Guid(n.cg(1226596208)),
+                userinterfacename = TimeZoneStrings.Get(1226596191),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596208)),
                 timezonecode = 270,
-                standardname = n.cg(1226596261),
+                standardname = TimeZoneStrings.Get(1226596261),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -473,10 +473,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(80, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226596293),
-                timezonedefinitionid = new Guid(n.cg(1226596332)),
+                userinterfacename = TimeZoneStrings.Get(1226596293),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596332)),
                 timezonecode = 80,
-                standardname = n.cg(1226595841),
+                standardname = TimeZoneStrings.Get(1226595841),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -484,10 +484,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(135, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226595878),
-                timezonedefinitionid = new Guid(n.cg(1226595914)),
+                userinterfacename = TimeZoneStrings.Get(1226595878),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226595914)),
                 timezonecode = 135,
-                standardname = n.cg(1226595967),
+                standardname = TimeZoneStrings.Get(1226595967),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -495,10 +495,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(95, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226595972),
-                timezonedefinitionid = new Guid(n.cg(1226596032)),
+                userinterfacename = TimeZoneStrings.Get(1226595972),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226596032)),
                 timezonecode = 95,
-                standardname = n.cg(1226596085),
+                standardname = TimeZoneStrings.Get(1226596085),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -506,10 +506,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(205, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594578),
-                timezonedefinitionid = new Guid(n.cg(1226594632)),
+                userinterfacename = TimeZoneStrings.Get(1226594578),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226594632)),
                 timezonecode = 205,
-                standardname = n.cg(1226594685),
+                standardname = TimeZoneStrings.Get(1226594685),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -517,10 +517,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(69, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594689),
-                timezonedefinitionid = new Guid(n.cg(1226594722)),
+                userinterfacename = TimeZoneStrings.Get(1226594689),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226594722)),
                 timezonecode = 69,
-                standardname = n.cg(1226594775),
+                standardname = TimeZoneStrings.Get(1226594775),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -528,10 +528,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(227, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594809),
-                timezonedefinitionid = new Guid(n.cg(1226594327)),
+                userinterfacename = TimeZoneStrings.Get(1226594809),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226594327)),
                 timezonecode = 227,
-                standardname = n.cg(1226594380),
+                standardname = TimeZoneStrings.Get(1226594380),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -539,10 +539,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(281, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594408),
-                timezonedefinitionid = new Guid(n.cg(1226594446)),
+                userinterfacename = TimeZoneStrings.Get(1226594408),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226594446)),
                 timezonecode = 281,
-                standardname = n.cg(1226594467),
+                standardname = TimeZoneStrings.Get(1226594467),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -550,10 +550,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(70, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594503),
-                timezonedefinitionid = new Guid(n.cg(1226594530)),
+                userinterfacename = TimeZoneStrings.Get(1226594503),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226594530)),
                 timezonecode = 70,
-                standardname = n.cg(1226595095),
+                standardname = TimeZoneStrings.Get(1226595095),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -561,10 +561,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(12, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226595128),
-                timezonedefinitionid = new Guid(n.cg(1226595178)),
+                userinterfacename = TimeZoneStrings.Get(1226595128),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226595178)),
                 timezonecode = 12,
-                standardname = n.cg(1226595231),
+                standardname = TimeZoneStrings.Get(1226595231),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -572,10 +572,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(120, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226595257),
-                timezonedefinitionid = new Guid(n.cg(1226595265)),
+                userinterfacename = TimeZoneStrings.Get(1226595257),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226595265)),
                 timezonecode = 120,
-                standardname = n.cg(1226595318),
+                standardname = TimeZoneStrings.Get(1226595318),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -583,10 +583,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(5, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594844),
-                timezonedefinitionid = new Guid(n.cg(1226594874)),
+                userinterfacename = TimeZoneStrings.Get(1226594844),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226594874)),
                 timezonecode = 5,
-                standardname = n.cg(1226594927),
+                standardname = TimeZoneStrings.Get(1226594927),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -594,10 +594,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(295, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594954),
-                timezonedefinitionid = new Guid(n.cg(1226595022)),
+                userinterfacename = TimeZoneStrings.Get(1226594954),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226595022)),
                 timezonecode = 295,
-                standardname = n.cg(1226595043),
+                standardname = TimeZoneStrings.Get(1226595043),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -605,10 +605,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(185, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593545),
-                timezonedefinitionid = new Guid(n.cg(1226593572)),
+                userinterfacename = TimeZoneStrings.Get(1226593545),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593572)),
                 timezonecode = 185,
-                standardname = n.cg(1226593625),
+                standardname = TimeZoneStrings.Get(1226593625),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -616,10 +616,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(155, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593659),
-                timezonedefinitionid = new Guid(n.cg(1226593665)),
+                userinterfacename = TimeZoneStrings.Get(1226593659),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593665)),
                 timezonecode = 155,
-                standardname = n.cg(1226593718),
+                standardname = TimeZoneStrings.Get(1226593718),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -627,10 +627,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(50, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593752),
-                timezonedefinitionid = new Guid(n.cg(1226593295)),
+                userinterfacename = TimeZoneStrings.Get(1226593752),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593295)),
                 timezonecode = 50,
-                standardname = n.cg(1226593316),
+                standardname = TimeZoneStrings.Get(1226593316),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -638,10 +638,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(0, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593351),
-                timezonedefinitionid = new Guid(n.cg(1226593400)),
+                userinterfacename = TimeZoneStrings.Get(1226593351),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593400)),
                 timezonecode = 0,
-                standardname = n.cg(1226593453),
+                standardname = TimeZoneStrings.Get(1226593453),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -649,10 +649,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(159, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593456),
-                timezonedefinitionid = new Guid(n.cg(1226593514)),
+                userinterfacename = TimeZoneStrings.Get(1226593456),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593514)),
                 timezonecode = 159,
-                standardname = n.cg(1226594079),
+                standardname = TimeZoneStrings.Get(1226594079),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -660,10 +660,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(76, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594111),
-                timezonedefinitionid = new Guid(n.cg(1226594159)),
+                userinterfacename = TimeZoneStrings.Get(1226594111),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226594159)),
                 timezonecode = 76,
-                standardname = n.cg(1226594180),
+                standardname = TimeZoneStrings.Get(1226594180),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -671,10 +671,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(134, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594199),
-                timezonedefinitionid = new Guid(n.cg(1226594236)),
+                userinterfacename = TimeZoneStrings.Get(1226594199),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226594236)),
                 timezonecode = 134,
-                standardname = n.cg(1226594257),
+                standardname = TimeZoneStrings.Get(1226594257),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -682,10 +682,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(225, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226594294),
-                timezonedefinitionid = new Guid(n.cg(1226593822)),
+                userinterfacename = TimeZoneStrings.Get(1226594294),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593822)),
                 timezonecode = 225,
-                standardname = n.cg(1226593843),
+                standardname = TimeZoneStrings.Get(1226593843),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -693,10 +693,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(1, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593874),
-                timezonedefinitionid = new Guid(n.cg(1226593914)),
+                userinterfacename = TimeZoneStrings.Get(1226593874),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593914)),
                 timezonecode = 1,
-                standardname = n.cg(1226593967),
+                standardname = TimeZoneStrings.Get(1226593967),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -704,10 +704,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(84, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593973),
-                timezonedefinitionid = new Guid(n.cg(1226594014)),
+                userinterfacename = TimeZoneStrings.Get(1226593973),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226594014)),
                 timezonecode = 84,
-                standardname = n.cg(1226594035),
+                standardname = TimeZoneStrings.Get(1226594035),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -715,10 +715,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(195, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226592535),
-                timezonedefinitionid = new Guid(n.cg(1226592574)),
+                userinterfacename = TimeZoneStrings.Get(1226592535),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592574)),
                 timezonecode = 195,
-                standardname = n.cg(1226592595),
+                standardname = TimeZoneStrings.Get(1226592595),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -726,10 +726,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(245, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226592626),
-                timezonedefinitionid = new Guid(n.cg(1226592665)),
+                userinterfacename = TimeZoneStrings.Get(1226592626),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592665)),
                 timezonecode = 245,
-                standardname = n.cg(1226592718),
+                standardname = TimeZoneStrings.Get(1226592718),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -737,10 +737,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(47, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226592750),
-                timezonedefinitionid = new Guid(n.cg(1226592756)),
+                userinterfacename = TimeZoneStrings.Get(1226592750),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592756)),
                 timezonecode = 47,
-                standardname = n.cg(1226592297),
+                standardname = TimeZoneStrings.Get(1226592297),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -748,10 +748,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(2, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226592331),
-                timezonedefinitionid = new Guid(n.cg(1226592338)),
+                userinterfacename = TimeZoneStrings.Get(1226592331),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592338)),
                 timezonecode = 2,
-                standardname = n.cg(1226592391),
+                standardname = TimeZoneStrings.Get(1226592391),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -759,10 +759,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(230, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226592426),
-                timezonedefinitionid = new Guid(n.cg(1226592434)),
+                userinterfacename = TimeZoneStrings.Get(1226592426),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592434)),
                 timezonecode = 230,
-                standardname = n.cg(1226592487),
+                standardname = TimeZoneStrings.Get(1226592487),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -770,10 +770,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(215, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593037),
-                timezonedefinitionid = new Guid(n.cg(1226593059)),
+                userinterfacename = TimeZoneStrings.Get(1226593037),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593059)),
                 timezonecode = 215,
-                standardname = n.cg(1226593112),
+                standardname = TimeZoneStrings.Get(1226593112),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -781,10 +781,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(30, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593146),
-                timezonedefinitionid = new Guid(n.cg(1226593214)),
+                userinterfacename = TimeZoneStrings.Get(1226593146),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593214)),
                 timezonecode = 30,
-                standardname = n.cg(1226593235),
+                standardname = TimeZoneStrings.Get(1226593235),
                 retiredorder = 1,
                 daylightname = string.Empty,
             }
@@ -792,10 +792,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(203, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593272),
-                timezonedefinitionid = new Guid(n.cg(1226592789)),
+                userinterfacename = TimeZoneStrings.Get(1226593272),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592789)),
                 timezonecode = 203,
-                standardname = n.cg(1226592842),
+                standardname = TimeZoneStrings.Get(1226592842),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -803,10 +803,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(145, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226592878),
-                timezonedefinitionid = new Guid(n.cg(1226592914)),
+                userinterfacename = TimeZoneStrings.Get(1226592878),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592914)),
                 timezonecode = 145,
-                standardname = n.cg(1226592967),
+                standardname = TimeZoneStrings.Get(1226592967),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -814,10 +814,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(133, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226593003),
-                timezonedefinitionid = new Guid(n.cg(1226593008)),
+                userinterfacename = TimeZoneStrings.Get(1226593003),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226593008)),
                 timezonecode = 133,
-                standardname = n.cg(1226591525),
+                standardname = TimeZoneStrings.Get(1226591525),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -825,10 +825,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(15, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226591563),
-                timezonedefinitionid = new Guid(n.cg(1226591569)),
+                userinterfacename = TimeZoneStrings.Get(1226591563),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226591569)),
                 timezonecode = 15,
-                standardname = n.cg(1226591622),
+                standardname = TimeZoneStrings.Get(1226591622),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -836,10 +836,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(173, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226591654),
-                timezonedefinitionid = new Guid(n.cg(1226591692)),
+                userinterfacename = TimeZoneStrings.Get(1226591654),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226591692)),
                 timezonecode = 173,
-                standardname = n.cg(1226591713),
+                standardname = TimeZoneStrings.Get(1226591713),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -847,10 +847,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(3, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226591236),
-                timezonedefinitionid = new Guid(n.cg(1226591275)),
+                userinterfacename = TimeZoneStrings.Get(1226591236),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226591275)),
                 timezonecode = 3,
-                standardname = n.cg(1226591296),
+                standardname = TimeZoneStrings.Get(1226591296),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -858,10 +858,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(65, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226591332),
-                timezonedefinitionid = new Guid(n.cg(1226591369)),
+                userinterfacename = TimeZoneStrings.Get(1226591332),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226591369)),
                 timezonecode = 65,
-                standardname = n.cg(1226591422),
+                standardname = TimeZoneStrings.Get(1226591422),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -869,10 +869,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(110, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226591449),
-                timezonedefinitionid = new Guid(n.cg(1226592022)),
+                userinterfacename = TimeZoneStrings.Get(1226591449),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592022)),
                 timezonecode = 110,
-                standardname = n.cg(1226592075),
+                standardname = TimeZoneStrings.Get(1226592075),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -880,10 +880,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(13, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226592109),
-                timezonedefinitionid = new Guid(n.cg(1226592153)),
+                userinterfacename = TimeZoneStrings.Get(1226592109),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592153)),
                 timezonecode = 13,
-                standardname = n.cg(1226592206),
+                standardname = TimeZoneStrings.Get(1226592206),
                 retiredorder = 1,
                 daylightname = string.Empty,
             }
@@ -891,10 +891,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(228, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226592209),
-                timezonedefinitionid = new Guid(n.cg(1226592243)),
+                userinterfacename = TimeZoneStrings.Get(1226592209),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226592243)),
                 timezonecode = 228,
-                standardname = n.cg(1226591784),
+                standardname = TimeZoneStrings.Get(1226591784),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -902,10 +902,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(73, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226591816),
-                timezonedefinitionid = new Guid(n.cg(1226591852)),
+                userinterfacename = TimeZoneStrings.Get(1226591816),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226591852)),
                 timezonecode = 73,
-                standardname = n.cg(1226591873),
+                standardname = TimeZoneStrings.Get(1226591873),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -913,10 +913,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(250, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226591907),
-                timezonedefinitionid = new Guid(n.cg(1226591944)),
+                userinterfacename = TimeZoneStrings.Get(1226591907),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226591944)),
                 timezonecode = 250,
-                standardname = n.cg(1226591997),
+                standardname = TimeZoneStrings.Get(1226591997),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -924,10 +924,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(75, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226590490),
-                timezonedefinitionid = new Guid(n.cg(1226590523)),
+                userinterfacename = TimeZoneStrings.Get(1226590490),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226590523)),
                 timezonecode = 75,
-                standardname = n.cg(1226590544),
+                standardname = TimeZoneStrings.Get(1226590544),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -935,10 +935,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(284, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226590607),
-                timezonedefinitionid = new Guid(n.cg(1226590655)),
+                userinterfacename = TimeZoneStrings.Get(1226590607),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226590655)),
                 timezonecode = 284,
-                standardname = n.cg(1226590676),
+                standardname = TimeZoneStrings.Get(1226590676),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -946,10 +946,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(125, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226590695),
-                timezonedefinitionid = new Guid(n.cg(1226590247)),
+                userinterfacename = TimeZoneStrings.Get(1226590695),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226590247)),
                 timezonecode = 125,
-                standardname = n.cg(1226590300),
+                standardname = TimeZoneStrings.Get(1226590300),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -957,10 +957,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(140, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226590308),
-                timezonedefinitionid = new Guid(n.cg(1226590337)),
+                userinterfacename = TimeZoneStrings.Get(1226590308),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226590337)),
                 timezonecode = 140,
-                standardname = n.cg(1226590390),
+                standardname = TimeZoneStrings.Get(1226590390),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -968,10 +968,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(40, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226590421),
-                timezonedefinitionid = new Guid(n.cg(1226590452)),
+                userinterfacename = TimeZoneStrings.Get(1226590421),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226590452)),
                 timezonecode = 40,
-                standardname = n.cg(1226591017),
+                standardname = TimeZoneStrings.Get(1226591017),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -979,10 +979,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(113, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226591050),
-                timezonedefinitionid = new Guid(n.cg(1226591076)),
+                userinterfacename = TimeZoneStrings.Get(1226591050),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226591076)),
                 timezonecode = 113,
-                standardname = n.cg(1226591129),
+                standardname = TimeZoneStrings.Get(1226591129),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -990,10 +990,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(4, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226591155),
-                timezonedefinitionid = new Guid(n.cg(1226591206)),
+                userinterfacename = TimeZoneStrings.Get(1226591155),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226591206)),
                 timezonecode = 4,
-                standardname = n.cg(1226590747),
+                standardname = TimeZoneStrings.Get(1226590747),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1001,10 +1001,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(184, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226590783),
-                timezonedefinitionid = new Guid(n.cg(1226590810)),
+                userinterfacename = TimeZoneStrings.Get(1226590783),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226590810)),
                 timezonecode = 184,
-                standardname = n.cg(1226590863),
+                standardname = TimeZoneStrings.Get(1226590863),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1012,10 +1012,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(151, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226590866),
-                timezonedefinitionid = new Guid(n.cg(1226590906)),
+                userinterfacename = TimeZoneStrings.Get(1226590866),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226590906)),
                 timezonecode = 151,
-                standardname = n.cg(1226590959),
+                standardname = TimeZoneStrings.Get(1226590959),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1023,10 +1023,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(280, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226590963),
-                timezonedefinitionid = new Guid(n.cg(1226589478)),
+                userinterfacename = TimeZoneStrings.Get(1226590963),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226589478)),
                 timezonecode = 280,
-                standardname = n.cg(1226589531),
+                standardname = TimeZoneStrings.Get(1226589531),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1034,10 +1034,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(150, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589559),
-                timezonedefinitionid = new Guid(n.cg(1226589590)),
+                userinterfacename = TimeZoneStrings.Get(1226589559),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226589590)),
                 timezonecode = 150,
-                standardname = n.cg(1226589643),
+                standardname = TimeZoneStrings.Get(1226589643),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1045,10 +1045,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(220, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589650),
-                timezonedefinitionid = new Guid(n.cg(1226589689)),
+                userinterfacename = TimeZoneStrings.Get(1226589650),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226589689)),
                 timezonecode = 220,
-                standardname = n.cg(1226589230),
+                standardname = TimeZoneStrings.Get(1226589230),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1056,10 +1056,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(74, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589235),
-                timezonedefinitionid = new Guid(n.cg(1226589270)),
+                userinterfacename = TimeZoneStrings.Get(1226589235),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226589270)),
                 timezonecode = 74,
-                standardname = n.cg(1226589323),
+                standardname = TimeZoneStrings.Get(1226589323),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1067,10 +1067,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(251, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589356),
-                timezonedefinitionid = new Guid(n.cg(1226589399)),
+                userinterfacename = TimeZoneStrings.Get(1226589356),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226589399)),
                 timezonecode = 251,
-                standardname = n.cg(1226589964),
+                standardname = TimeZoneStrings.Get(1226589964),
                 retiredorder = 1,
                 daylightname = string.Empty,
             }
@@ -1078,10 +1078,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(266, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589987),
-                timezonedefinitionid = new Guid(n.cg(1226590032)),
+                userinterfacename = TimeZoneStrings.Get(1226589987),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226590032)),
                 timezonecode = 266,
-                standardname = n.cg(1226590085),
+                standardname = TimeZoneStrings.Get(1226590085),
                 retiredorder = 1,
                 daylightname = string.Empty,
             }
@@ -1089,10 +1089,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(200, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226590142),
-                timezonedefinitionid = new Guid(n.cg(1226590168)),
+                userinterfacename = TimeZoneStrings.Get(1226590142),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226590168)),
                 timezonecode = 200,
-                standardname = n.cg(1226589709),
+                standardname = TimeZoneStrings.Get(1226589709),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1100,10 +1100,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(169, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589743),
-                timezonedefinitionid = new Guid(n.cg(1226589752)),
+                userinterfacename = TimeZoneStrings.Get(1226589743),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226589752)),
                 timezonecode = 169,
-                standardname = n.cg(1226589805),
+                standardname = TimeZoneStrings.Get(1226589805),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1111,10 +1111,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(190, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589838),
-                timezonedefinitionid = new Guid(n.cg(1226589880)),
+                userinterfacename = TimeZoneStrings.Get(1226589838),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226589880)),
                 timezonecode = 190,
-                standardname = n.cg(1226589933),
+                standardname = TimeZoneStrings.Get(1226589933),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1122,10 +1122,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(20, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589939),
-                timezonedefinitionid = new Guid(n.cg(1226588454)),
+                userinterfacename = TimeZoneStrings.Get(1226589939),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226588454)),
                 timezonecode = 20,
-                standardname = n.cg(1226588507),
+                standardname = TimeZoneStrings.Get(1226588507),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1133,10 +1133,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(10, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226588543),
-                timezonedefinitionid = new Guid(n.cg(1226588561)),
+                userinterfacename = TimeZoneStrings.Get(1226588543),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226588561)),
                 timezonecode = 10,
-                standardname = n.cg(1226588614),
+                standardname = TimeZoneStrings.Get(1226588614),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1144,10 +1144,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(25, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226588649),
-                timezonedefinitionid = new Guid(n.cg(1226588170)),
+                userinterfacename = TimeZoneStrings.Get(1226588649),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226588170)),
                 timezonecode = 25,
-                standardname = n.cg(1226588223),
+                standardname = TimeZoneStrings.Get(1226588223),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1155,10 +1155,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(58, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226588252),
-                timezonedefinitionid = new Guid(n.cg(1226588259)),
+                userinterfacename = TimeZoneStrings.Get(1226588252),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226588259)),
                 timezonecode = 58,
-                standardname = n.cg(1226588312),
+                standardname = TimeZoneStrings.Get(1226588312),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1166,10 +1166,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(59, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226588338),
-                timezonedefinitionid = new Guid(n.cg(1226588375)),
+                userinterfacename = TimeZoneStrings.Get(1226588338),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226588375)),
                 timezonecode = 59,
-                standardname = n.cg(1226588940),
+                standardname = TimeZoneStrings.Get(1226588940),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1177,10 +1177,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(141, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226588975),
-                timezonedefinitionid = new Guid(n.cg(1226588980)),
+                userinterfacename = TimeZoneStrings.Get(1226588975),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226588980)),
                 timezonecode = 141,
-                standardname = n.cg(1226589033),
+                standardname = TimeZoneStrings.Get(1226589033),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1188,10 +1188,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(56, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589069),
-                timezonedefinitionid = new Guid(n.cg(1226589074)),
+                userinterfacename = TimeZoneStrings.Get(1226589069),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226589074)),
                 timezonecode = 56,
-                standardname = n.cg(1226589127),
+                standardname = TimeZoneStrings.Get(1226589127),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1199,10 +1199,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(193, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226589160),
-                timezonedefinitionid = new Guid(n.cg(1226588684)),
+                userinterfacename = TimeZoneStrings.Get(1226589160),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226588684)),
                 timezonecode = 193,
-                standardname = n.cg(1226588705),
+                standardname = TimeZoneStrings.Get(1226588705),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1210,10 +1210,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(71, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226588743),
-                timezonedefinitionid = new Guid(n.cg(1226588781)),
+                userinterfacename = TimeZoneStrings.Get(1226588743),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226588781)),
                 timezonecode = 71,
-                standardname = n.cg(1226588802),
+                standardname = TimeZoneStrings.Get(1226588802),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }
@@ -1221,10 +1221,10 @@ namespace ALVORIA.CrmDataProvider.MetaData
 
             _timeZoneCachedDefinitions.Add(90, new TimeZoneInfoCacheItem
             {
-                userinterfacename = n.cg(1226588839),
-                timezonedefinitionid = new Guid(n.cg(1226588871)),
+                userinterfacename = TimeZoneStrings.Get(1226588839),
+                timezonedefinitionid = new Guid(TimeZoneStrings.Get(1226588871)),
                 timezonecode = 90,
-                standardname = n.cg(1226588924),
+                standardname = TimeZoneStrings.Get(1226588924),
                 retiredorder = 0,
                 daylightname = string.Empty,
             }

@@ -6,14 +6,14 @@ namespace ALVORIA.CrmDataProvider.MetaData
     /// <summary>
     /// The string table behind StaticTimeZoneCache: TimeZoneStrings.txt, embedded in the assembly, an id and its string a line.
     /// </summary>
-    internal static class n
+    internal static class TimeZoneStrings
     {
         private static readonly Dictionary<int, string> _strings = Load();
 
         private static Dictionary<int, string> Load()
         {
             var result = new Dictionary<int, string>();
-            using (var reader = new StreamReader(typeof(n).Assembly.GetManifestResourceStream("TimeZoneStrings.txt")))
+            using (var reader = new StreamReader(typeof(TimeZoneStrings).Assembly.GetManifestResourceStream("TimeZoneStrings.txt")))
             {
                 string line;
                 while ((line = reader.ReadLine()) != null)
@@ -26,7 +26,7 @@ namespace ALVORIA.CrmDataProvider.MetaData
             return result;
         }
 
-        public static string cg(int id)
+        public static string Get(int id)
         {
             return _strings[id];
         }
