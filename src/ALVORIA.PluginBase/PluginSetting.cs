@@ -9,12 +9,12 @@ namespace ALVORIA.PluginBase
         private String _value;
         private Guid _id = Guid.Empty;
 
-        private PluginManagement _partent;
+        private PluginManagement _parent;
 
         public String Name { get { return (_name); } set { _name = value; } }
         public String Value { get { return (_value); } set { _value = value; } }
         public Guid Id { get { return (_id); } set { _id = value; } }
-        public PluginManagement Parent { get { return (_partent); } set { _partent = value; } }
+        public PluginManagement Parent { get { return (_parent); } set { _parent = value; } }
 
         public override string ToString()
         {

@@ -13,10 +13,10 @@ namespace ALVORIA.PluginSharepoint
         public delegate void TraceDelegate(string inMethod, string inMessage);
         #region Protected Fields
 
-        private string _inSharePointConfiguration;
-        private string _inServerName;
-        private string _inUserName;
-        private string _inPassWord;
+        private string _sharePointConfiguration;
+        private string _serverName;
+        private string _userName;
+        private string _passWord;
         private string _authADFS;
         private string _homeRealmADFS;
         private string _relyingPartyTrustIdentifiersSP;
@@ -53,11 +53,11 @@ namespace ALVORIA.PluginSharepoint
             _adfs.OnTrace += OnAdfsTrace;
             OnTraceDelegate("SharepointManager Constructor", "Started");
 
-            this.inSharePointConfiguration = inSharePointConfiguration;
-            this.authADFS = inAuthADFS;
-            this.homeRealmADFS = inHomeRealmADFS;
-            this.relyingPartyTrustIdentifiers = inRelyingPartyTrustIdentifiersSP;
-            this.envelope = inEnvelope;
+            this.SharePointConfiguration = inSharePointConfiguration;
+            this.AuthADFS = inAuthADFS;
+            this.HomeRealmADFS = inHomeRealmADFS;
+            this.RelyingPartyTrustIdentifiers = inRelyingPartyTrustIdentifiersSP;
+            this.Envelope = inEnvelope;
             OnTraceDelegate("SharepointManager Constructor", "Parameters loaded");
             var secret = inJWT;
 
@@ -66,7 +66,7 @@ namespace ALVORIA.PluginSharepoint
                 byte[] bResult = Convert.FromBase64String(new string(secret.ToArray()));
                 secret = Encoding.UTF8.GetString(bResult);
                 secret = new string(secret.Reverse().ToArray());
-                this.clientSecret = secret;
+                this.ClientSecret = secret;
 
             }
             this.throwOnDeleteError = inThrowOnDeleteError?.ToLower() == "true";
@@ -79,9 +79,9 @@ namespace ALVORIA.PluginSharepoint
                 ParseConfigV2();
                 return;
             }
-            this.inServerName = inServerName;
-            this.inUserName = inUserName;
-            this.inPassWord = System.Extensions.FromBase64(inPassWord, null);
+            this.ServerName = inServerName;
+            this.UserName = inUserName;
+            this.PassWord = System.Extensions.FromBase64(inPassWord, null);
         }
         #endregion
 
@@ -100,57 +100,57 @@ namespace ALVORIA.PluginSharepoint
         }
 
         #region Internal Properties
-		private string inSharePointConfiguration
+		private string SharePointConfiguration
         {
-            get { return this._inSharePointConfiguration; }
-            set { this._inSharePointConfiguration = value; }
+            get { return this._sharePointConfiguration; }
+            set { this._sharePointConfiguration = value; }
         }
-        private string inServerName
+        private string ServerName
         {
-            get { return this._inServerName; }
-            set { this._inServerName = value; }
+            get { return this._serverName; }
+            set { this._serverName = value; }
         }
-        private string inUserName
+        private string UserName
         {
-            get { return this._inUserName; }
-            set { this._inUserName = value; }
+            get { return this._userName; }
+            set { this._userName = value; }
         }
-        private string inPassWord
+        private string PassWord
         {
-            get { return this._inPassWord; }
-            set { this._inPassWord = value; }
+            get { return this._passWord; }
+            set { this._passWord = value; }
         }
-        private string authADFS
+        private string AuthADFS
         {
             get { return this._authADFS; }
             set { this._authADFS = value; }
         }
-        private string homeRealmADFS
+        private string HomeRealmADFS
         {
             get { return this._homeRealmADFS; }
             set { this._homeRealmADFS = value; }
         }
-        private string relyingPartyTrustIdentifiers
+        private string RelyingPartyTrustIdentifiers
         {
             get { return this._relyingPartyTrustIdentifiersSP; }
             set { this._relyingPartyTrustIdentifiersSP = value; }
         }
-        private string envelope
+        private string Envelope
         {
             get { return this._envelope; }
             set { this._envelope = value; }
         }
-        private string sitePath
+        private string SitePath
         {
             get { return this._sitePath; }
             set { this._sitePath = value; }
         }
-        private string clientId
+        private string ClientId
         {
             get { return this._clientId; }
             set { this._clientId = value; }
         }
-        private string clientSecret
+        private string ClientSecret
         {
             get { return this._clientSecret; }
             set { this._clientSecret = value; }
@@ -178,9 +178,9 @@ namespace ALVORIA.PluginSharepoint
                 {
                     this._relyingPartyTrustIdentifierList = new List<string>();
 
-                    if (!string.IsNullOrEmpty(this.relyingPartyTrustIdentifiers))
+                    if (!string.IsNullOrEmpty(this.RelyingPartyTrustIdentifiers))
                     {
-                        this._relyingPartyTrustIdentifierList = new List<string>(this.relyingPartyTrustIdentifiers.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+                        this._relyingPartyTrustIdentifierList = new List<string>(this.RelyingPartyTrustIdentifiers.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
                     }
                 }
 
@@ -195,25 +195,25 @@ namespace ALVORIA.PluginSharepoint
         {
             try
             {
-                if (!String.IsNullOrEmpty(this.inSharePointConfiguration))
+                if (!String.IsNullOrEmpty(this.SharePointConfiguration))
                 {
-                    string inSharePointConfiguration = new String(this.inSharePointConfiguration.Reverse().ToArray());
+                    string inSharePointConfiguration = new String(this.SharePointConfiguration.Reverse().ToArray());
                     OnTraceDelegate("Config", $"Base64 length:{inSharePointConfiguration.Length}");
 
                     byte[] bResult = Convert.FromBase64String(inSharePointConfiguration); 
                     string[] result = Encoding.ASCII.GetString(bResult).Split("^".ToCharArray());
 
-                    this.inServerName = result[0];
+                    this.ServerName = result[0];
                     if (result.Length >= 2)
-                        this.inUserName = result[1];
+                        this.UserName = result[1];
                     if (result.Length >= 3)
-                        this.inPassWord = result[2];
+                        this.PassWord = result[2];
                     if (result.Length >= 4)
-                        this.clientId = result[3];
+                        this.ClientId = result[3];
                     if (result.Length >= 5)
-                        this.authADFS = result[4];
+                        this.AuthADFS = result[4];
                     if (result.Length >= 6)
-                        this.homeRealmADFS = result[5];
+                        this.HomeRealmADFS = result[5];
                 }
             }
             catch(Exception e)
@@ -268,16 +268,16 @@ namespace ALVORIA.PluginSharepoint
                 }
             }
 
-            if (this.envelope?.ToLower() != "true")
+            if (this.Envelope?.ToLower() != "true")
             {
                 try
                 {
-                    if (!string.IsNullOrEmpty(this.clientId))
+                    if (!string.IsNullOrEmpty(this.ClientId))
                     {
-                        OnTraceDelegate("ExecutePlugin", $"ClientId: {this.clientId?.Length} Secret: {this.clientSecret?.Length}");
+                        OnTraceDelegate("ExecutePlugin", $"ClientId: {this.ClientId?.Length} Secret: {this.ClientSecret?.Length}");
 
                         ContextResponse contextResponse = null;
-                        string site = this.sitePath;
+                        string site = this.SitePath;
                         OnTraceDelegate("ExecutePlugin", $"Site - Param: {site}");
 
                         try
@@ -302,7 +302,7 @@ namespace ALVORIA.PluginSharepoint
                         OnTraceDelegate("ExecutePlugin", $"Site: {site}");
 
                         string errorMsg = string.Empty;
-                        MemoryStream ms = AdalSharepointPlugin.DownloadFileWithAdal(this.clientId, this.clientSecret, contextResponse?.Details.ContextWebInformation.SiteFullUrl, site, out errorMsg, null, OnTraceDelegate);
+                        MemoryStream ms = AdalSharepointPlugin.DownloadFileWithAdal(this.ClientId, this.ClientSecret, contextResponse?.Details.ContextWebInformation.SiteFullUrl, site, out errorMsg, null, OnTraceDelegate);
                         if (string.IsNullOrEmpty(errorMsg))
                         {
                             resBytes = ms.ToArray();
@@ -342,7 +342,7 @@ namespace ALVORIA.PluginSharepoint
                 var req = WebRequest.Create(fileUrl) as HttpWebRequest;
                 req.Method = "GET";
 
-                NetworkCredential credentials = new NetworkCredential(this.inUserName, inPassWord);
+                NetworkCredential credentials = new NetworkCredential(this.UserName, PassWord);
                 req.Credentials = credentials;
 
                 req.UserAgent = "Dynamics";
@@ -381,15 +381,15 @@ namespace ALVORIA.PluginSharepoint
 
                 OnTraceDelegate("DownloadWithCertificate", "Download file");
                 Uri uri = new Uri(inUrlEncodedLink);
-                this.sitePath = uri.AbsolutePath;
+                this.SitePath = uri.AbsolutePath;
                 OnTraceDelegate("DownloadWithCertificate", "Using CSOM");
 
-                OnTraceDelegate("DownloadWithCertificate", "User: " + this.inUserName);
-                OnTraceDelegate("DownloadWithCertificate", "Server: " + this.inServerName);
-                OnTraceDelegate("DownloadWithCertificate", "Envelope: " + this.envelope);
-                OnTraceDelegate("DownloadWithCertificate", "Password set: " + !string.IsNullOrEmpty(this._inPassWord));
-                OnTraceDelegate("DownloadWithCertificate", "Password set: " + !string.IsNullOrEmpty(this.inPassWord));
-                MsoCookies cookies = _adfs.GetToken(this.inUserName, this._inPassWord, (new Uri(this.inServerName)).GetLeftPart(UriPartial.Authority), this.envelope);
+                OnTraceDelegate("DownloadWithCertificate", "User: " + this.UserName);
+                OnTraceDelegate("DownloadWithCertificate", "Server: " + this.ServerName);
+                OnTraceDelegate("DownloadWithCertificate", "Envelope: " + this.Envelope);
+                OnTraceDelegate("DownloadWithCertificate", "Password set: " + !string.IsNullOrEmpty(this._passWord));
+                OnTraceDelegate("DownloadWithCertificate", "Password set: " + !string.IsNullOrEmpty(this.PassWord));
+                MsoCookies cookies = _adfs.GetToken(this.UserName, this._passWord, (new Uri(this.ServerName)).GetLeftPart(UriPartial.Authority), this.Envelope);
                 inUrlEncodedLink = inUrlEncodedLink.Replace("&Version=1", string.Empty);
                 inUrlEncodedLink = inUrlEncodedLink.Replace("&Source=%2FContributionFolders%2FDefault.aspx", string.Empty);
                 OnTraceDelegate("DownloadWithCertificate", "Url: " + inUrlEncodedLink);
@@ -458,12 +458,12 @@ namespace ALVORIA.PluginSharepoint
                 string arrayToken = null;
 
                 credentialsForSP = null;
-                if (string.IsNullOrEmpty(this.clientId))
+                if (string.IsNullOrEmpty(this.ClientId))
                 {
-                    credentialsForSP = new NetworkCredential(this.inUserName, inPassWord);
-                    if ((this.inServerName ?? string.Empty).ToLower().Contains("microsoftonline.com"))
+                    credentialsForSP = new NetworkCredential(this.UserName, PassWord);
+                    if ((this.ServerName ?? string.Empty).ToLower().Contains("microsoftonline.com"))
                     {
-                        cookies = _adfs.GetToken(this.inUserName, this.inPassWord, (new Uri(this.inServerName)).GetLeftPart(UriPartial.Authority), this.envelope);
+                        cookies = _adfs.GetToken(this.UserName, this.PassWord, (new Uri(this.ServerName)).GetLeftPart(UriPartial.Authority), this.Envelope);
                         var _cookies = new CookieContainer();
                         Cookie fedAuth = new Cookie("FedAuth", cookies.FedAuth)
                         {
@@ -488,24 +488,24 @@ namespace ALVORIA.PluginSharepoint
                 }
                 else
                 {
-                    arrayToken = this.clientSecret;
+                    arrayToken = this.ClientSecret;
                 }
 
                 digest = null;
                 if (credentialsForSP != null)
                 {
-                    digest = SPRestOperations.GetFormDigest(credentialsForSP, this.inServerName, cookies);
+                    digest = SPRestOperations.GetFormDigest(credentialsForSP, this.ServerName, cookies);
                 }
 
                 //deleting item
-                string check = this.inServerName.TrimEnd(new[] { '/' }) + @"/_api/web/GetFileByServerRelativeUrl('{0}')";
-                string relativeUrlToDelete = @"/" + inUrl.Substring(this.inServerName.Length).TrimStart(new[] { '/' });
+                string check = this.ServerName.TrimEnd(new[] { '/' }) + @"/_api/web/GetFileByServerRelativeUrl('{0}')";
+                string relativeUrlToDelete = @"/" + inUrl.Substring(this.ServerName.Length).TrimStart(new[] { '/' });
                 check = string.Format(check, relativeUrlToDelete);
                 Uri restUrl = new Uri(check.Replace("&Version=1", string.Empty).Replace("&Source=%2FContributionFolders%2FDefault.aspx", string.Empty));
 
                 var pluginWP = new PluginWebClient(new StringBuilder(), cookies, credentialsForSP, null);
                 pluginWP.SetHeader("X-HTTP-Method", "DELETE");
-                if (!string.IsNullOrEmpty(this.clientId))
+                if (!string.IsNullOrEmpty(this.ClientId))
                 {
                     pluginWP.SetHeader("X-RequestDigest", arrayToken);
                     pluginWP.ContentType = "application/xml";
@@ -555,12 +555,12 @@ namespace ALVORIA.PluginSharepoint
             string arrayToken = null;
 
             credentialsForSP = null;
-            if (string.IsNullOrEmpty(this.clientId))
+            if (string.IsNullOrEmpty(this.ClientId))
             {
-                credentialsForSP = new NetworkCredential(this.inUserName, inPassWord);
-                if ((this.inServerName ?? string.Empty).ToLower().Contains("microsoftonline.com"))
+                credentialsForSP = new NetworkCredential(this.UserName, PassWord);
+                if ((this.ServerName ?? string.Empty).ToLower().Contains("microsoftonline.com"))
                 {
-                    cookies = _adfs.GetToken(this.inUserName, this.inPassWord, (new Uri(this.inServerName)).GetLeftPart(UriPartial.Authority), this.envelope);
+                    cookies = _adfs.GetToken(this.UserName, this.PassWord, (new Uri(this.ServerName)).GetLeftPart(UriPartial.Authority), this.Envelope);
                     var _cookies = new CookieContainer();
                     Cookie fedAuth = new Cookie("FedAuth", cookies.FedAuth)
                     {
@@ -585,17 +585,17 @@ namespace ALVORIA.PluginSharepoint
             }
             else
             {
-                arrayToken = this.clientSecret;
+                arrayToken = this.ClientSecret;
             }
 
             digest = null;
             if (credentialsForSP != null)
             {
-                digest = SPRestOperations.GetFormDigest(credentialsForSP, this.inServerName, cookies);
+                digest = SPRestOperations.GetFormDigest(credentialsForSP, this.ServerName, cookies);
             }
 
             var pluginWP = new PluginWebClient(new StringBuilder(), cookies, credentialsForSP, null);
-            if (!string.IsNullOrEmpty(this.clientId))
+            if (!string.IsNullOrEmpty(this.ClientId))
             {
                 pluginWP.SetHeader("X-RequestDigest", arrayToken);
                 pluginWP.ContentType = "application/xml";
@@ -611,9 +611,9 @@ namespace ALVORIA.PluginSharepoint
 
         private string getFolderRelativeUrl(string url)
         {
-            if(!string.IsNullOrWhiteSpace(url) && url.StartsWith(this.inServerName, System.StringComparison.OrdinalIgnoreCase))
+            if(!string.IsNullOrWhiteSpace(url) && url.StartsWith(this.ServerName, System.StringComparison.OrdinalIgnoreCase))
             {
-	            return url.Substring(this.inServerName.TrimEnd(new[] { '/' }).Length).TrimStart(new[] { '/' });
+	            return url.Substring(this.ServerName.TrimEnd(new[] { '/' }).Length).TrimStart(new[] { '/' });
 	        }
 	        return url;
         }
@@ -625,7 +625,7 @@ namespace ALVORIA.PluginSharepoint
             {
                 PluginWebClient pluginWP = GetPluginWebClient();
 
-                string check = string.Format(this.inServerName.TrimEnd(new[] { '/' }) + @"/_api/web/GetFolderByServerRelativeUrl('{0}')?$expand=Files,Folders,ListItemAllFields", getFolderRelativeUrl(inFolderUri));
+                string check = string.Format(this.ServerName.TrimEnd(new[] { '/' }) + @"/_api/web/GetFolderByServerRelativeUrl('{0}')?$expand=Files,Folders,ListItemAllFields", getFolderRelativeUrl(inFolderUri));
                 responseText = pluginWP.DownloadString(check);
 
                 return new Tuple<bool, FolderItem>(true, (FolderItem)responseText);
@@ -665,7 +665,7 @@ namespace ALVORIA.PluginSharepoint
 
                     //Aqui tem que criar a propria pasta
                     pluginWP.SetHeader("Content-Length", "0");
-                    string check = string.Format(this.inServerName.TrimEnd(new[] { '/' }) + @"/_api/web/folders/add(url='" + relURl + "')");
+                    string check = string.Format(this.ServerName.TrimEnd(new[] { '/' }) + @"/_api/web/folders/add(url='" + relURl + "')");
                     text = pluginWP.UploadString(check, string.Empty);
 
                     return new Tuple<bool, FolderItem>(true, (FolderItem)text);

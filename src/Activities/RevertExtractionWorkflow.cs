@@ -35,21 +35,21 @@ namespace ALVORIA.AE.Storage.Workflows
                 var crmSchemaName = string.Empty;
                 var crmBodyField = string.Empty;
                 var crmObjectId = string.Empty;
-                ConditionExpression weCondition = null;
+                ConditionExpression whereCondition = null;
 
                 if (inSource.LogicalName == "email")
                 {
                     crmSchemaName = "activitymimeattachment";
                     crmObjectId = "objectid";
                     crmBodyField = "body";
-                    weCondition = new ConditionExpression("objectid", ConditionOperator.Equal, inSource.Id);
+                    whereCondition = new ConditionExpression("objectid", ConditionOperator.Equal, inSource.Id);
                 }
                 else if (inSource.LogicalName == "annotation")
                 {
                     crmSchemaName = "annotation";
                     crmObjectId = "annotationid";
                     crmBodyField = "documentbody";
-                    weCondition = new ConditionExpression("annotationid", ConditionOperator.Equal, inSource.Id);
+                    whereCondition = new ConditionExpression("annotationid", ConditionOperator.Equal, inSource.Id);
                 }
 
 
@@ -63,7 +63,7 @@ namespace ALVORIA.AE.Storage.Workflows
 
                 var attachmentQuery = new QueryExpression(crmSchemaName);
                 attachmentQuery.ColumnSet = new ColumnSet(columns.ToArray());
-                attachmentQuery.Criteria.AddCondition(weCondition);
+                attachmentQuery.Criteria.AddCondition(whereCondition);
 
                 var results = pluginManager.Service.RetrieveMultiple(attachmentQuery);
 

@@ -30,29 +30,29 @@ namespace ALVORIA.AE.Storage.Annotations
                 if (crmObjectUpdate != null
                     && string.IsNullOrWhiteSpace(crmObjectUpdate.FileName))
                 {
-                    var crmObjectPriorTask = inWP.PluginManager.GetProxyFromPreEntityImage<AnnotationProxy>("AEPreUpdateAnnotation");
+                    var crmObjectPrior = inWP.PluginManager.GetProxyFromPreEntityImage<AnnotationProxy>("AEPreUpdateAnnotation");
 
-                    if (!string.IsNullOrEmpty(crmObjectPriorTask.FileName))
+                    if (!string.IsNullOrEmpty(crmObjectPrior.FileName))
                     {
-                        if (!string.IsNullOrEmpty(crmObjectPriorTask.Body))
+                        if (!string.IsNullOrEmpty(crmObjectPrior.Body))
                             return;
 
                         if (!crmObjectUpdate.CrmObject.Contains("layout"))
                         {
-                            var differentFilename = crmObjectPriorTask.CrmObject.GetAttributeValue<string>("filename") != crmObjectUpdate.CrmObject.GetAttributeValue<string>("filename");
-                            var differentFilesize = crmObjectPriorTask.CrmObject.GetAttributeValue<int>("filesize") != crmObjectUpdate.CrmObject.GetAttributeValue<int>("filesize");
+                            var differentFilename = crmObjectPrior.CrmObject.GetAttributeValue<string>("filename") != crmObjectUpdate.CrmObject.GetAttributeValue<string>("filename");
+                            var differentFilesize = crmObjectPrior.CrmObject.GetAttributeValue<int>("filesize") != crmObjectUpdate.CrmObject.GetAttributeValue<int>("filesize");
 
                             if (differentFilename || differentFilesize)
                             {
                                 inWP.PluginManager.Information(me, "File name or size is changing, will not delete blob...");
                                 if (differentFilename)
                                 {
-                                    inWP.PluginManager.Information(me, "Prior File Name: " + crmObjectPriorTask.CrmObject.GetAttributeValue<string>("filename"));
+                                    inWP.PluginManager.Information(me, "Prior File Name: " + crmObjectPrior.CrmObject.GetAttributeValue<string>("filename"));
                                     inWP.PluginManager.Information(me, "New File Name: " + crmObjectUpdate.CrmObject.GetAttributeValue<string>("filename"));
                                 }
                                 if (differentFilesize)
                                 {
-                                    inWP.PluginManager.Information(me, "Prior File Size: " + crmObjectPriorTask.CrmObject.GetAttributeValue<int>("filesize"));
+                                    inWP.PluginManager.Information(me, "Prior File Size: " + crmObjectPrior.CrmObject.GetAttributeValue<int>("filesize"));
                                     inWP.PluginManager.Information(me, "New File Size: " + crmObjectUpdate.CrmObject.GetAttributeValue<int>("filesize"));
                                 }
 
@@ -60,9 +60,9 @@ namespace ALVORIA.AE.Storage.Annotations
                             }
                             else
                             {
-                                inWP.PluginManager.Information(me, "Cascade delete on UPDATE: " + crmObjectPriorTask.FileName);
-                                var objectId = crmObjectPriorTask.ObjectId;
-                                inWP.PluginManager.ABSRestManager.DeleteBlob(crmObjectPriorTask.BlobContainer, crmObjectPriorTask.BlobName);
+                                inWP.PluginManager.Information(me, "Cascade delete on UPDATE: " + crmObjectPrior.FileName);
+                                var objectId = crmObjectPrior.ObjectId;
+                                inWP.PluginManager.ABSRestManager.DeleteBlob(crmObjectPrior.BlobContainer, crmObjectPrior.BlobName);
 
                                 inWP.PluginManager.Information(me, "blob DELETED...");
                             }

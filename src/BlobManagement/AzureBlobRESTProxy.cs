@@ -29,21 +29,21 @@ namespace ALVORIA.BlobManagement
 
         private string _endPoint;
         public string EndPoint { get { return _endPoint ?? string.Format("https://{0}.blob.core.windows.net", ABSAccountName); } }
-        internal void EndPoint_(string s) { _endPoint = s; }
+        internal void SetEndPoint(string s) { _endPoint = s; }
         protected bool IsTableStorage { get; set; } = false;
 
         private string _absSasKey;
         public string ABSSasKey { get { return _absSasKey; } }
-        internal void ABSSasKey_(string s) { _absSasKey = s; }
+        internal void SetABSSasKey(string s) { _absSasKey = s; }
 
         private string _absAccountName;
         public string ABSAccountName { get { return _absAccountName; } }
-        internal void ABSAccountName_(string s) { _absAccountName = s; }
+        internal void SetABSAccountName(string s) { _absAccountName = s; }
 
         public AzureBlobConnectionREST(string inABSAccountName, string inABSAccountKey)
         {
-            ABSAccountName_(inABSAccountName);
-            ABSSasKey_(inABSAccountKey);
+            SetABSAccountName(inABSAccountName);
+            SetABSSasKey(inABSAccountKey);
         }
 
         /// <summary>

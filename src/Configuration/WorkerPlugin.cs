@@ -26,7 +26,7 @@ namespace ALVORIA.Configuration
         public WorkerPlugin(IServiceProvider context, Action<WorkerPlugin> inExecuteWorkerPlugin, bool inTopLevelOnly) : base(context)
         {
             this.PluginManager.Information("RTB Entrance -> " + this.ExecutePluginHandler);
-            this.ExecutePluginHandler_hSetter(inExecuteWorkerPlugin);
+            this.SetExecutePluginHandler(inExecuteWorkerPlugin);
             if (!inTopLevelOnly || this.PluginManager.Context.Depth <= 1)
                 this.ExecutePlugin();
             this.PluginManager.Information("RTB Exit");
@@ -44,7 +44,7 @@ namespace ALVORIA.Configuration
             }
         }
 
-        private void ExecutePluginHandler_hSetter(Action<WorkerPlugin> s)
+        private void SetExecutePluginHandler(Action<WorkerPlugin> s)
         {
             this._ExecutePluginHandler = s;
         }
@@ -77,9 +77,9 @@ namespace ALVORIA.Configuration
                     cs = this.PluginManager.InputParameter<QueryExpression>(@"Query")?.ColumnSet;
                 }
 
-                bool queryInludesBodyField = cs != null;
+                bool queryIncludesBodyField = cs != null;
                 bool sourceQueryContainsBodyAttribute = false;
-                if (queryInludesBodyField)
+                if (queryIncludesBodyField)
                 {
                     this.PluginManager.Information(inPluginName, "proxyObject.BodyField" + proxyObject.BodyField + " cs.AllColumns:" + cs.AllColumns.ToString());
                     sourceQueryContainsBodyAttribute = cs.AllColumns;
@@ -388,23 +388,23 @@ namespace ALVORIA.Configuration
                             {
                                 cas += s + ", ";
                             }
-                            this.PluginManager.Information(crmProxyObject.executionHistory.InPluginName, "proxyObject.BodyField" + crmProxyObject.BodyField + " cs.AllColumns:" + cs.AllColumns.ToString() + Environment.NewLine + cas);
-                            crmProxyObject.executionHistory.SourceQueryContainsBodyAttribute = cs.AllColumns;
-                            if (!crmProxyObject.executionHistory.SourceQueryContainsBodyAttribute)
+                            this.PluginManager.Information(crmProxyObject.ExecutionHistory.PluginName, "proxyObject.BodyField" + crmProxyObject.BodyField + " cs.AllColumns:" + cs.AllColumns.ToString() + Environment.NewLine + cas);
+                            crmProxyObject.ExecutionHistory.SourceQueryContainsBodyAttribute = cs.AllColumns;
+                            if (!crmProxyObject.ExecutionHistory.SourceQueryContainsBodyAttribute)
                             {
                                 if (cs.Columns.Where(s => s.Eq(crmProxyObject.BodyField)).FirstOrDefault() != null)
                                 {
-                                    crmProxyObject.executionHistory.SourceQueryContainsBodyAttribute = true;
+                                    crmProxyObject.ExecutionHistory.SourceQueryContainsBodyAttribute = true;
                                 }
                             }
                             sourceQueryContainsBodyAttribute = false; //only need this once
                         }
-                        this.PluginManager.Information(crmProxyObject.executionHistory.InPluginName, "SourceQueryContainsBodyAttribute:" + crmProxyObject.executionHistory.SourceQueryContainsBodyAttribute);
+                        this.PluginManager.Information(crmProxyObject.ExecutionHistory.PluginName, "SourceQueryContainsBodyAttribute:" + crmProxyObject.ExecutionHistory.SourceQueryContainsBodyAttribute);
 
                         if (crmProxyObject.ValidForRetrieve)
                         {
 
-                            if (crmProxyObject.executionHistory.SourceQueryContainsBodyAttribute)
+                            if (crmProxyObject.ExecutionHistory.SourceQueryContainsBodyAttribute)
                             {
                                 try
                                 {
@@ -439,12 +439,12 @@ namespace ALVORIA.Configuration
                                 Guid tGuid = Guid.NewGuid();
                                 try
                                 {
-                                    this.UpdateFileStream(inPluginName + " - Task:" + crmProxyObject.executionHistory.OuterIterationTest + "-" + tGuid + " ", crmProxyObject, crmProxyObject.executionHistory.SourceQueryContainsBodyAttribute);
+                                    this.UpdateFileStream(inPluginName + " - Task:" + crmProxyObject.ExecutionHistory.OuterIterationTest + "-" + tGuid + " ", crmProxyObject, crmProxyObject.ExecutionHistory.SourceQueryContainsBodyAttribute);
                                     Interlocked.Increment(ref retSuccess);
                                 }
                                 catch (Exception ax)
                                 {
-                                    crmProxyObject.executionHistory.InPluginManager.Error(inPluginName + " - Task:" + crmProxyObject.executionHistory.OuterIterationTest + "-" + tGuid + " " + crmProxyObject.BlobName + "", ax);
+                                    crmProxyObject.ExecutionHistory.PluginManager.Error(inPluginName + " - Task:" + crmProxyObject.ExecutionHistory.OuterIterationTest + "-" + tGuid + " " + crmProxyObject.BlobName + "", ax);
                                     Interlocked.Increment(ref retFail);
                                 }
                             });
@@ -452,7 +452,7 @@ namespace ALVORIA.Configuration
                         }
                         else
                         {
-                            this.PluginManager.Information(inMethod: crmProxyObject.executionHistory.InPluginName, inMsg: "RTB Exit Excluded:" + crmProxyObject?.CrmObject?.Id + " " + crmProxyObject?.CrmObject?.LogicalName);
+                            this.PluginManager.Information(inMethod: crmProxyObject.ExecutionHistory.PluginName, inMsg: "RTB Exit Excluded:" + crmProxyObject?.CrmObject?.Id + " " + crmProxyObject?.CrmObject?.LogicalName);
                         }
                     }
                     Task.WaitAll(backgroundTasks.ToArray());

@@ -44,7 +44,7 @@ namespace ALVORIA.ExtractionManagement
                     var endPoint = this["ABSEndPoint"];
                     if (!string.IsNullOrEmpty(endPoint))
                     {
-                        manager.EndPoint_(endPoint.TrimEnd('/'));
+                        manager.SetEndPoint(endPoint.TrimEnd('/'));
                     }
                     manager.OnTrace += Information;
                     _absRestManager = manager;

@@ -11,13 +11,13 @@ namespace ALVORIA.PluginSharepoint
     {
         public const string office365STS = "https://login.microsoftonline.com/extSTS.srf";
 
-        private CookieContainer ageCookies = new CookieContainer();
+        private CookieContainer _cookieContainer = new CookieContainer();
 
         private StringBuilder _tracer;
         public CookieContainer CookieContainer
         {
-            get { return ageCookies; }
-            private set { ageCookies = value; }
+            get { return _cookieContainer; }
+            private set { _cookieContainer = value; }
         }
         private MsoCookies _msoCookies;
         private MsoCookies Cookies

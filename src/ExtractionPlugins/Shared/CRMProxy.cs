@@ -87,7 +87,7 @@ namespace ALVORIA.Configuration
 
         public virtual EntityReference RegardingObjectId => ObjectId;
 
-        public ExecutionHistory executionHistory => PluginManagement.ExecutionHistory;
+        public ExecutionHistory ExecutionHistory => PluginManagement.ExecutionHistory;
 
         public string GetBlobContainerForType(string regardingType)
         {

@@ -10,14 +10,14 @@ namespace ALVORIA.Configuration
     {
         public ExecutionHistory(ExtractionPluginManagement inPluginManager)
         {
-            InPluginManager = inPluginManager;
+            PluginManager = inPluginManager;
             OuterIterationTest = DateTime.UtcNow.Ticks;
         }
 
-        public ExtractionPluginManagement InPluginManager { get; }
+        public ExtractionPluginManagement PluginManager { get; }
 
         /// <summary>The name this execution's trace lines carry.</summary>
-        public string InPluginName => InPluginManager.PluginName ?? "no plugin";
+        public string PluginName => PluginManager.PluginName ?? "no plugin";
 
         public bool SourceQueryContainsBodyAttribute { get; set; }
 
