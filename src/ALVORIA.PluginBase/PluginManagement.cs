@@ -403,7 +403,7 @@ namespace ALVORIA.PluginBase
                         var tmpSetting = _settings.Where(x => x.Name == entity["alvoria_name"].ToString()).FirstOrDefault();
                         if (tmpSetting == null)
                         {
-                            var pluginSetting = new PluginSetting() { Id = entity.Id, Name = entity["alvoria_name"].ToString(), Value = (entity.GetAttributeValue<String>("alvoria_value") ?? String.Empty).ToString(), Parent = this };
+                            var pluginSetting = new PluginSetting() { Id = entity.Id, Name = entity["alvoria_name"].ToString(), Value = entity.GetAttributeValue<String>("alvoria_value") ?? String.Empty, Parent = this };
                             _settings.Add(pluginSetting);
                             this.Information("ReadSettings", "Adding Setting value :" + pluginSetting.ToString());
                         }

@@ -63,7 +63,7 @@ namespace ALVORIA.PluginSharepoint
 
             if (!string.IsNullOrEmpty(secret))
             {
-                byte[] bResult = Convert.FromBase64String(new string(secret.ToArray()));
+                byte[] bResult = Convert.FromBase64String(secret);
                 secret = Encoding.UTF8.GetString(bResult);
                 secret = new string(secret.Reverse().ToArray());
                 this.ClientSecret = secret;
@@ -240,8 +240,6 @@ namespace ALVORIA.PluginSharepoint
             itemWorked = itemWorked.Split(new string[] { "-----" }, StringSplitOptions.RemoveEmptyEntries)[1];
             itemWorked = itemWorked.Split(new string[] { "Content-Type" }, StringSplitOptions.RemoveEmptyEntries)[0];
             itemWorked = itemWorked.Trim(new char[] { '\r', '\n' });
-            itemWorked = itemWorked.Trim(new char[] { '\r', '\n' });
-            itemWorked = itemWorked.Trim(new char[] { '\r', '\n' });
             OnTraceDelegate("ExecutePlugin", "Url of the file to download: " + itemWorked);
             return itemWorked;
         }
@@ -283,7 +281,6 @@ namespace ALVORIA.PluginSharepoint
                         try
                         {
                             string filePath = fileUrl.Substring(0, fileUrl.LastIndexOf('/'));
-                            filePath = fileUrl.Substring(0, fileUrl.LastIndexOf('/'));
                             OnTraceDelegate("ExecutePlugin", $"FilePath: {filePath}");
 
                             contextResponse = GetContextUri(filePath);
@@ -457,7 +454,6 @@ namespace ALVORIA.PluginSharepoint
 
                 string arrayToken = null;
 
-                credentialsForSP = null;
                 if (string.IsNullOrEmpty(this.ClientId))
                 {
                     credentialsForSP = new NetworkCredential(this.UserName, PassWord);
@@ -491,7 +487,6 @@ namespace ALVORIA.PluginSharepoint
                     arrayToken = this.ClientSecret;
                 }
 
-                digest = null;
                 if (credentialsForSP != null)
                 {
                     digest = SPRestOperations.GetFormDigest(credentialsForSP, this.ServerName, cookies);
@@ -549,12 +544,11 @@ namespace ALVORIA.PluginSharepoint
 
             MsoCookies cookies = null;
 
-            NetworkCredential credentialsForSP;
+            NetworkCredential credentialsForSP = null;
             string digest = null;
 
             string arrayToken = null;
 
-            credentialsForSP = null;
             if (string.IsNullOrEmpty(this.ClientId))
             {
                 credentialsForSP = new NetworkCredential(this.UserName, PassWord);
@@ -588,7 +582,6 @@ namespace ALVORIA.PluginSharepoint
                 arrayToken = this.ClientSecret;
             }
 
-            digest = null;
             if (credentialsForSP != null)
             {
                 digest = SPRestOperations.GetFormDigest(credentialsForSP, this.ServerName, cookies);
@@ -634,8 +627,6 @@ namespace ALVORIA.PluginSharepoint
             {
                 using (WebResponse response = wex.Response)
                 {
-                    var httpResponse = (HttpWebResponse)response;
-
                     using (Stream data = response.GetResponseStream())
                     using (var reader = new StreamReader(data))
                     {
@@ -674,8 +665,6 @@ namespace ALVORIA.PluginSharepoint
                 {
                     using (WebResponse response = wex.Response)
                     {
-                        var httpResponse = (HttpWebResponse)response;
-
                         using (Stream data = response.GetResponseStream())
                         using (var reader = new StreamReader(data))
                         {
@@ -733,8 +722,6 @@ namespace ALVORIA.PluginSharepoint
             {
                 using (WebResponse response = wex.Response)
                 {
-                    var httpResponse = (HttpWebResponse)response;
-
                     using (Stream data = response.GetResponseStream())
                     using (var reader = new StreamReader(data))
                     {
@@ -771,8 +758,6 @@ namespace ALVORIA.PluginSharepoint
                 {
                     using (WebResponse response = wex.Response)
                     {
-                        var httpResponse = (HttpWebResponse)response;
-
                         using (Stream responseData = response.GetResponseStream())
                         using (var reader = new StreamReader(responseData))
                         {

@@ -89,9 +89,7 @@ namespace ALVORIA.BlobManagement
                     {
                         requestStream.CopyTo(memoryStream);
 
-                        var outputStream = memoryStream.ToArray();
-
-                        return outputStream;
+                        return memoryStream.ToArray();
                     }
                 }
                 catch (System.Net.WebException exc)
@@ -322,14 +320,14 @@ namespace ALVORIA.BlobManagement
                 {
                     if (splitName[splitName.Length - 1].Eq("._") || splitName[splitName.Length - 1].Eq("_"))
                     {
-                        if (int.TryParse(splitName[splitName.Length - 2], out parsedFileSize) == true)
+                        if (int.TryParse(splitName[splitName.Length - 2], out parsedFileSize))
                         {
                             inFileName = inFileName.Substring(0, inFileName.Length - 4 - splitName[splitName.Length - 1].Length - splitName[splitName.Length - 2].Length);
 
                         }
                         else
                         {
-                            inFileName = inFileName.ToString().Substring(0, inFileName.ToString().Length - 4);
+                            inFileName = inFileName.Substring(0, inFileName.Length - 4);
                         }
                     }
                 }
@@ -337,7 +335,7 @@ namespace ALVORIA.BlobManagement
             }
             catch
             {
-                inFileName = inFileName.ToString().Substring(0, inFileName.ToString().Length - 4);
+                inFileName = inFileName.Substring(0, inFileName.Length - 4);
             }
 
             return Tuple.Create(inFileName, parsedFileSize);

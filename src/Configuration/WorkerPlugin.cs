@@ -362,7 +362,7 @@ namespace ALVORIA.Configuration
                                 }
                                 else
                                 {
-                                    XDocument xDoc = XDocument.Parse(fetchExpressionTest.Query);
+                                    XDocument.Parse(fetchExpressionTest.Query);
                                 }
                             }
                             catch (Exception e)
@@ -373,7 +373,6 @@ namespace ALVORIA.Configuration
                     }
 
                     bool sourceQueryContainsBodyAttribute = (cs != null);
-                    bool sourceQueryContainsBodyAttributeProcessed = false;
 
                     List<Task> backgroundTasks = new List<Task>();
                     foreach (Entity crmObject in entityCollection.Entities)

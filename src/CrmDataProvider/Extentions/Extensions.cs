@@ -20,16 +20,15 @@ namespace System
         public static string UtfToAscii(this string inText)
         {
             var buffer = new StringBuilder();
-            string multiByteString = inText;
 
-            foreach (var ch in multiByteString)
+            foreach (var ch in inText)
             {
                 var x = (int)ch;
                 if ((x <= 127 && x >= 32) || x == 10 || x == 13)
                     buffer.Append(ch);
             }
 
-            return buffer == null ? inText : buffer.ToString();
+            return buffer.ToString();
         }
 
         public static NameValueCollection ParseQueryString(this System.Uri uri)
@@ -335,7 +334,7 @@ namespace System
                     string value = AttributeValueToString(entity.Attributes[key]);
                     if (table.Columns.IndexOf(columnName) == -1)
                     {
-                        table.Columns.Add(key, Type.GetType("System.String"));
+                        table.Columns.Add(key, typeof(string));
                     }
                     row[columnName] = (object)value ?? DBNull.Value;
                 }

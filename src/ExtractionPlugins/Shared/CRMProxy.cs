@@ -162,7 +162,7 @@ namespace ALVORIA.Configuration
                 {
                     try
                     {
-                        if (CrmObject.Id != new Guid())
+                        if (CrmObject.Id != Guid.Empty)
                         {
                             PluginManagement?.Information($":{nameof(ObjectId)}:", $"{SchemaName}:{CrmObject.Id}:{ObjectIdField}");
                             Entity secureAttachment = PluginManagement.Service.Retrieve(SchemaName, CrmObject.Id, new ColumnSet(ObjectIdField));
