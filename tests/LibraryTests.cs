@@ -33,6 +33,7 @@ namespace ALVORIA.Tests
 
                 Assert.True(abs.PutBlob("notes", "lib-string.txt", Convert.ToBase64String(Encoding.UTF8.GetBytes("from base64")), out var address, metadata));
                 Assert.True(abs.PutBlob("notes", "lib-builder.txt", new StringBuilder("from büilder"), out _));
+                Assert.DoesNotContain("from b", crm.Trace.ToString());
                 Assert.Equal(Crm.Endpoint + "/notes/lib-string.txt", address);
                 Assert.Equal("42", abs.GetBlobProperties("notes", "lib-string.txt")["x-ms-meta-attachmentid"]);
                 Assert.Equal("from base64", Encoding.UTF8.GetString(abs.GetBlob("notes", "lib-string.txt")));
@@ -95,6 +96,10 @@ namespace ALVORIA.Tests
                 Assert.Equal("fallback", manager.GetValue("Missing", "fallback"));
                 Assert.True(manager.HasSettings);
                 Assert.False(new PluginSetting { Name = "orphan", Value = "1" }.Update());
+
+                crm.Store.Delete("alvoria_pluginsettings", setting.Id);
+                Assert.False(setting.Update());
+                Assert.Contains(setting.Id + " Does Not Exist", crm.Trace.ToString());
             }
         }
     }

@@ -68,6 +68,17 @@ namespace ALVORIA.Tests
         }
 
         [Fact]
+        public void A_plugin_without_its_execution_context_fails_with_the_cause()
+        {
+            using (var crm = new Crm())
+            {
+                var trace = new TextTracingService(crm.Trace);
+                var error = Assert.ThrowsAny<Exception>(() => new PostRetrieveAnnotation().Execute(new PluginServiceProvider(null, trace, new ServiceFactory(crm.Store, trace, 1))));
+                Assert.Contains("Unable to initialize Plugin Context", error.ToString());
+            }
+        }
+
+        [Fact]
         public void Update_that_drops_the_file_name_keeps_the_blob()
         {
             using (var crm = new Crm())
@@ -142,6 +153,7 @@ namespace ALVORIA.Tests
             {
                 var note = crm.ExtractedNote(Encoding.ASCII.GetBytes("note file"));
                 var attachment = crm.ExtractedAttachment(Encoding.ASCII.GetBytes("mail file"), out var email);
+                crm.Store.Create(new Entity("activitymimeattachment") { ["subject"] = "no file", ["objectid"] = new EntityReference("email", email) });
                 crm.Service.Revert("annotation", note);
                 crm.Service.Revert("email", email);
                 Assert.Equal("note file", Encoding.ASCII.GetString(Convert.FromBase64String((string)crm.Store.Retrieve("annotation", note, new ColumnSet(true))["documentbody"])));

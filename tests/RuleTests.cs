@@ -1,5 +1,7 @@
 using ALVORIA.Configuration;
+using CrmHost;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
 using System;
 using System.Collections.Generic;
 using Xunit;
@@ -16,9 +18,10 @@ namespace ALVORIA.Tests
         [Fact]
         public void Blob_container_follows_the_regarding_type_and_refuses_excluded_entities()
         {
-            using (var crm = new Crm("BlobContainerNotes=account=accountnotes;contact=contactnotes", "DefaultBlobContainer=othernotes", "ExcludedEntities=lead;competitor"))
+            using (var crm = new Crm("BlobContainerNotes=account=accountnotes;contact=contactnotes;null=orphannotes", "DefaultBlobContainer=othernotes", "ExcludedEntities=lead;competitor"))
             {
                 Assert.Equal("accountnotes", Note(crm, "account").BlobContainer);
+                Assert.Equal("orphannotes", Note(crm, null).BlobContainer);
                 Assert.Equal("contactnotes", Note(crm, "contact").BlobContainer);
                 Assert.Equal("othernotes", Note(crm, "opportunity").BlobContainer);
                 Assert.Throws<InvalidPluginExecutionException>(() => Note(crm, "competitor").BlobContainer);
@@ -64,7 +67,18 @@ namespace ALVORIA.Tests
                 Assert.Equal("account=notes", including["BlobContainerNotes"]);
                 Assert.Null(including["DefaultBlobContainer"]);
                 Assert.Equal(7, including.GetValue("RetrieveMultipleThreshold", 7));
+
+                var trace = new TextTracingService(crm.Trace);
+                Assert.False(new FailingFilterManagement(new PluginServiceProvider(new RemoteExecutionContext(), trace, new ServiceFactory(crm.Store, trace, 1))) { ProductName = "AEP" }.HasSettings);
             }
+        }
+
+        /// <summary>A manager whose settings filter fails, as when the service does.</summary>
+        private class FailingFilterManagement : ExtractionManagement.ExtractionPluginManagement
+        {
+            public FailingFilterManagement(IServiceProvider serviceProvider) : base(serviceProvider) { }
+
+            protected override FilterExpression _queryNonConfigFilter => throw new InvalidOperationException("The service is unavailable");
         }
     }
 }

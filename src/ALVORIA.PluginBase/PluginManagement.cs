@@ -492,7 +492,8 @@ namespace ALVORIA.PluginBase
                 }
                 catch (Exception)
                 {
-                    this.Information("Query", "Empty Criteria for Query created");
+                    this.Information("Query", "Unable to create the Criteria for Query");
+                    throw;
                 }
 
                 return qe;
@@ -594,6 +595,7 @@ namespace ALVORIA.PluginBase
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
             return (default(T));

@@ -47,6 +47,7 @@ namespace ALVORIA.PluginBase
             }
             catch (Exception ex)
             {
+                Parent.Error("PluginSetting.Update", Name, ex);
             }
             return (false);
         }

@@ -71,7 +71,7 @@ namespace ALVORIA.AE.Storage.Workflows
 
                 foreach (var entityActivityMimeAttachment in results.Entities)
                 {
-                    pluginManager.Information(me, "About to change location for : " + entityActivityMimeAttachment["filename"].ToString());
+                    pluginManager.Information(me, "About to change location for : " + entityActivityMimeAttachment.GetAttributeValue<string>("filename"));
 
                     CrmProxy inputProxy = null;
 

@@ -189,7 +189,7 @@ namespace ALVORIA.BlobManagement
 
                 try
                 {
-                    var memoryStream = new System.IO.MemoryStream(body);
+                    var memoryStream = new System.IO.MemoryStream();
                     using (var requestStream = request.GetResponse().GetResponseStream())
                     {
                         requestStream.CopyTo(memoryStream);
@@ -266,7 +266,7 @@ namespace ALVORIA.BlobManagement
 
                 try
                 {
-                    var memoryStream = new System.IO.MemoryStream(body);
+                    var memoryStream = new System.IO.MemoryStream();
                     using (var requestStream = request.GetResponse().GetResponseStream())
                     {
                         requestStream.CopyTo(memoryStream);

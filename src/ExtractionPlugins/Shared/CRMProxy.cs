@@ -94,7 +94,7 @@ namespace ALVORIA.Configuration
             if (PluginManagement.ExcludedEntities.Contains(regardingType ?? "null"))
             { throw new InvalidPluginExecutionException(regardingType + " BlobContainerName excluded, exiting"); }
             if (BlobContainerTypeMap.ContainsKey(regardingType ?? "null"))
-            { return BlobContainerTypeMap[regardingType]; }
+            { return BlobContainerTypeMap[regardingType ?? "null"]; }
             string result = PluginManagement.DefaultBlobContainer;
             if (string.IsNullOrEmpty(result))
             { throw new InvalidPluginExecutionException(regardingType + " Unable to determin target Blob Container, sanity check configuration"); }
