@@ -66,14 +66,15 @@ namespace ALVORIA.Tests
         private static string Text(object base64) => Encoding.UTF8.GetString(Convert.FromBase64String((string)base64));
 
         [Theory]
-        [InlineData("envelope")]
-        [InlineData("app-only")]
-        [InlineData("claims")]
-        public void Notes_and_attachments_come_back_from_SharePoint(string mode)
+        [InlineData("envelope", "minutes.txt")]
+        [InlineData("app-only", "minutes.txt")]
+        [InlineData("app-only", "Ann's minutes.txt")]
+        [InlineData("claims", "minutes.txt")]
+        public void Notes_and_attachments_come_back_from_SharePoint(string mode, string name)
         {
             using (var crm = new Crm(_sharePoint.Settings(mode)))
             {
-                var note = crm.Store.Create(new Entity("annotation") { ["filename"] = "minutes.txt.spid", ["documentbody"] = Crm.Link(_sharePoint.Put("minutes.txt", "minutes " + mode)) });
+                var note = crm.Store.Create(new Entity("annotation") { ["filename"] = "minutes.txt.spid", ["documentbody"] = Crm.Link(_sharePoint.Put(name, "minutes " + mode)) });
                 var email = crm.Store.Create(new Entity("email") { ["regardingobjectid"] = new EntityReference("account", crm.Account) });
                 crm.Store.Create(new Entity("activitymimeattachment") { ["filename"] = "offer.txt.spid", ["body"] = Crm.Link(_sharePoint.Put("offer.txt", "offer " + mode)), ["objectid"] = new EntityReference("email", email) });
 
@@ -88,13 +89,13 @@ namespace ALVORIA.Tests
         {
             using (var crm = new Crm(_sharePoint.Settings("envelope")))
             {
-                var deleted = crm.Store.Create(new Entity("annotation") { ["filename"] = "old.txt.spid", ["documentbody"] = Crm.Link(_sharePoint.Put("old.txt", "old")) });
+                var deleted = crm.Store.Create(new Entity("annotation") { ["filename"] = "old.txt.spid", ["documentbody"] = Crm.Link(_sharePoint.Put("Ann's old.txt", "old")) });
                 var reverted = crm.Store.Create(new Entity("annotation") { ["filename"] = "kept.txt.spid", ["documentbody"] = Crm.Link(_sharePoint.Put("kept.txt", "kept")) });
 
                 crm.Service.Delete("annotation", deleted);
                 crm.Service.Revert("annotation", reverted);
 
-                Assert.False(File.Exists(Path.Combine(_sharePoint.Server.Folder, "Shared Documents", "old.txt")));
+                Assert.False(File.Exists(Path.Combine(_sharePoint.Server.Folder, "Shared Documents", "Ann's old.txt")));
                 Assert.Equal("kept", Text(crm.Store.Retrieve("annotation", reverted, new ColumnSet(true))["documentbody"]));
             }
         }
@@ -131,14 +132,45 @@ namespace ALVORIA.Tests
             var url = _sharePoint.Server.Url;
             var manager = new SharepointManager(url, "spuser", Convert.ToBase64String(Encoding.UTF8.GetBytes("sppassword")), null, null, null, null, null, null, null, null);
 
-            var folder = manager.CreateFolderOnSharepoint(url + "/Shared Documents/Cases");
-            Assert.True(manager.UploadFileToSharepoint("/Shared Documents/Cases/by-path.txt", Encoding.UTF8.GetBytes("by path")).Item1);
-            Assert.True(manager.UploadFileToSharepoint(folder.Item2, "by-folder.txt", Encoding.UTF8.GetBytes("by folder")).Item1);
+            var folder = manager.CreateFolderOnSharepoint(url + "/Shared Documents/O'Brien's Cases");
+            Assert.True(manager.UploadFileToSharepoint("/Shared Documents/O'Brien's Cases/by-path.txt", Encoding.UTF8.GetBytes("by path")).Item1);
+            Assert.True(manager.UploadFileToSharepoint(folder.Item2, "it's #1.txt", Encoding.UTF8.GetBytes("by folder")).Item1);
 
-            Assert.Equal("by path", File.ReadAllText(Path.Combine(_sharePoint.Server.Folder, "Shared Documents", "Cases", "by-path.txt")));
-            Assert.Equal("by folder", File.ReadAllText(Path.Combine(_sharePoint.Server.Folder, "Shared Documents", "Cases", "by-folder.txt")));
+            Assert.Equal("by path", File.ReadAllText(Path.Combine(_sharePoint.Server.Folder, "Shared Documents", "O'Brien's Cases", "by-path.txt")));
+            Assert.Equal("by folder", File.ReadAllText(Path.Combine(_sharePoint.Server.Folder, "Shared Documents", "O'Brien's Cases", "it's #1.txt")));
             Assert.Equal(url, manager.GetContextUri(url + "/Shared Documents").Details.ContextWebInformation.SiteFullUrl);
             Assert.StartsWith("0x", SPRestOperations.GetFormDigest(new NetworkCredential("spuser", "sppassword"), url, null));
+
+            using (var client = new PluginWebClient(null, null, new NetworkCredential("spuser", "sppassword")))
+            {
+                Assert.Equal("by path", client.DownloadString(url + "/Shared Documents/O'Brien's Cases/by-path.txt"));
+                Assert.Equal("by path", client.DownloadString(url + "/Shared Documents/O'Brien's Cases/by-path.txt"));
+            }
+            var unreachable = new SharepointManager(Unreachable, "spuser", Convert.ToBase64String(Encoding.UTF8.GetBytes("sppassword")), null, null, null, null, null, null, null, null);
+            Assert.False(unreachable.UploadFileToSharepoint("/Shared Documents/a.txt", new byte[1]).Item1);
+        }
+
+        /// <summary>The address of a port nothing listens on.</summary>
+        private static string Unreachable
+        {
+            get
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                probe.Stop();
+                return "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            }
+        }
+
+        [Fact]
+        public void A_failed_site_lookup_is_the_cause_in_the_trace()
+        {
+            using (var crm = new Crm(_sharePoint.Settings("app-only")))
+            {
+                var note = crm.Store.Create(new Entity("annotation") { ["filename"] = "gone.txt.spid", ["documentbody"] = Crm.Link(Unreachable + "/Shared Documents/gone.txt") });
+                Assert.False(crm.Service.Retrieve("annotation", note, new ColumnSet(true)).Contains("isdocument"));
+                Assert.DoesNotContain("No site or file to download", crm.Trace.ToString());
+            }
         }
 
         [Fact]

@@ -292,9 +292,9 @@ namespace ALVORIA.PluginSharepoint
                                 site = uri.AbsolutePath;
                             }
                         }
-                        catch
+                        catch (Exception e)
                         {
-
+                            throw new InvalidPluginExecutionException($"Error interno: {e.Message}", e);
                         }
                         OnTraceDelegate("ExecutePlugin", $"Site: {site}");
 
@@ -345,23 +345,25 @@ namespace ALVORIA.PluginSharepoint
                 req.UserAgent = "Dynamics";
 
                 //Get the response handle, we have no true response yet! 
-                WebResponse wr = req.GetResponse();
+                using (WebResponse wr = req.GetResponse())
                 //Let's read the response! 
-                Stream respStreamResponse = wr.GetResponseStream();
-                byte[] buffer1 = new byte[1024];
-                MemoryStream ms = new MemoryStream();
-                Int32 bytesReadResponse;
-
-                while ((bytesReadResponse = respStreamResponse.Read(buffer1, 0, buffer1.Length)) != 0)
+                using (Stream respStreamResponse = wr.GetResponseStream())
                 {
-                    ms.Write(buffer1, 0, bytesReadResponse);
+                    byte[] buffer1 = new byte[1024];
+                    MemoryStream ms = new MemoryStream();
+                    Int32 bytesReadResponse;
+
+                    while ((bytesReadResponse = respStreamResponse.Read(buffer1, 0, buffer1.Length)) != 0)
+                    {
+                        ms.Write(buffer1, 0, bytesReadResponse);
+                    }
+
+                    OnTraceDelegate("ExecutePlugin", "Bytes Downloaded: " + wr.ContentLength + " bytes");
+                    respStreamResponse.Close();
+                    ms.Seek(0, SeekOrigin.Begin);
+
+                    resBytes = ms.ToArray();
                 }
-
-                OnTraceDelegate("ExecutePlugin", "Bytes Downloaded: " + wr.ContentLength + " bytes");
-                respStreamResponse.Close();
-                ms.Seek(0, SeekOrigin.Begin);
-
-                resBytes = ms.ToArray();
             }
             OnTraceDelegate("ExecutePlugin", "Arquivo Length: " + resBytes?.Length);
             return resBytes;
@@ -400,6 +402,7 @@ namespace ALVORIA.PluginSharepoint
                 catch (WebException wex)
                 {
                     using (WebResponse response = wex.Response)
+                    if (response != null)
                     {
                         var httpResponse = (HttpWebResponse)response;
                         OnTraceDelegate("DownloadWithCertificate", "Status code: " + httpResponse.StatusCode);
@@ -495,7 +498,7 @@ namespace ALVORIA.PluginSharepoint
                 //deleting item
                 string check = this.ServerName.TrimEnd(new[] { '/' }) + @"/_api/web/GetFileByServerRelativeUrl('{0}')";
                 string relativeUrlToDelete = @"/" + inUrl.Substring(this.ServerName.Length).TrimStart(new[] { '/' });
-                check = string.Format(check, relativeUrlToDelete);
+                check = string.Format(check, relativeUrlToDelete.Replace("'", "''"));
                 Uri restUrl = new Uri(check.Replace("&Version=1", string.Empty).Replace("&Source=%2FContributionFolders%2FDefault.aspx", string.Empty));
 
                 var pluginWP = new PluginWebClient(new StringBuilder(), cookies, credentialsForSP, null);
@@ -618,7 +621,7 @@ namespace ALVORIA.PluginSharepoint
             {
                 PluginWebClient pluginWP = GetPluginWebClient();
 
-                string check = string.Format(this.ServerName.TrimEnd(new[] { '/' }) + @"/_api/web/GetFolderByServerRelativeUrl('{0}')?$expand=Files,Folders,ListItemAllFields", getFolderRelativeUrl(inFolderUri));
+                string check = string.Format(this.ServerName.TrimEnd(new[] { '/' }) + @"/_api/web/GetFolderByServerRelativeUrl('{0}')?$expand=Files,Folders,ListItemAllFields", SPRestOperations.EscapeLiteral(getFolderRelativeUrl(inFolderUri)));
                 responseText = pluginWP.DownloadString(check);
 
                 return new Tuple<bool, FolderItem>(true, (FolderItem)responseText);
@@ -627,6 +630,7 @@ namespace ALVORIA.PluginSharepoint
             {
                 using (WebResponse response = wex.Response)
                 {
+                    if (response != null)
                     using (Stream data = response.GetResponseStream())
                     using (var reader = new StreamReader(data))
                     {
@@ -656,7 +660,7 @@ namespace ALVORIA.PluginSharepoint
 
                     //Aqui tem que criar a propria pasta
                     pluginWP.SetHeader("Content-Length", "0");
-                    string check = string.Format(this.ServerName.TrimEnd(new[] { '/' }) + @"/_api/web/folders/add(url='" + relURl + "')");
+                    string check = string.Format(this.ServerName.TrimEnd(new[] { '/' }) + @"/_api/web/folders/add(url='" + SPRestOperations.EscapeLiteral(relURl) + "')");
                     text = pluginWP.UploadString(check, string.Empty);
 
                     return new Tuple<bool, FolderItem>(true, (FolderItem)text);
@@ -665,6 +669,7 @@ namespace ALVORIA.PluginSharepoint
                 {
                     using (WebResponse response = wex.Response)
                     {
+                        if (response != null)
                         using (Stream data = response.GetResponseStream())
                         using (var reader = new StreamReader(data))
                         {
@@ -722,6 +727,7 @@ namespace ALVORIA.PluginSharepoint
             {
                 using (WebResponse response = wex.Response)
                 {
+                    if (response != null)
                     using (Stream data = response.GetResponseStream())
                     using (var reader = new StreamReader(data))
                     {
@@ -748,7 +754,7 @@ namespace ALVORIA.PluginSharepoint
                     pluginWP.SetHeader("Content-Length", "0");
                     pluginWP.SetHeader("binaryStringRequestBody", "true");
 
-                    string check = inParent.Details.Files.Action.uri.TrimEnd(new[] { '/' }) + @"/Files/add(url='" + inFileName + @"',overwrite=true)";
+                    string check = inParent.Details.Files.Action.uri.TrimEnd(new[] { '/' }) + @"/Files/add(url='" + SPRestOperations.EscapeLiteral(inFileName) + @"',overwrite=true)";
 
                     byte[] res = pluginWP.UploadData(check, data);
 
@@ -758,6 +764,7 @@ namespace ALVORIA.PluginSharepoint
                 {
                     using (WebResponse response = wex.Response)
                     {
+                        if (response != null)
                         using (Stream responseData = response.GetResponseStream())
                         using (var reader = new StreamReader(responseData))
                         {

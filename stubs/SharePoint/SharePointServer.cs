@@ -20,6 +20,8 @@ namespace SharePointStandIn
     public class SharePointServer : IDisposable
     {
         private const string Realm = "6e2e0a4d-0000-4000-8000-5b0a1c2d3e4f";
+        /// <summary>A quoted string literal of a REST address, where an apostrophe is written twice.</summary>
+        private const string Literal = @"'((?:[^']|'')*)'";
         private readonly HttpListener _listener = new HttpListener();
         private readonly ConcurrentDictionary<string, bool> _tokens = new ConcurrentDictionary<string, bool>();
 
@@ -72,7 +74,7 @@ namespace SharePointStandIn
 
         private void Route(HttpListenerRequest request, HttpListenerResponse response)
         {
-            var path = Uri.UnescapeDataString(request.Url.AbsolutePath);
+            var path = Uri.UnescapeDataString(request.RawUrl.Split('?')[0]);
             var body = ReadBody(request);
             var deleting = request.HttpMethod == "POST" && string.Equals(request.Headers["X-HTTP-Method"], "DELETE", StringComparison.OrdinalIgnoreCase);
             if (deleting && !Regex.IsMatch(path, @"/_api/web/GetFileByServerRelativeUrl\('.*'\)$", RegexOptions.IgnoreCase))
@@ -121,9 +123,9 @@ namespace SharePointStandIn
             }
 
             Match match;
-            if ((match = Regex.Match(path, @"/_api/web/GetFileByServerRelativeUrl\('(.*)'\)(/\$value)?$", RegexOptions.IgnoreCase)).Success)
+            if ((match = Regex.Match(path, @"/_api/web/GetFileByServerRelativeUrl\(" + Literal + @"\)(/\$value)?$", RegexOptions.IgnoreCase)).Success)
             {
-                var file = Resolve(match.Groups[1].Value);
+                var file = Resolve(Unquote(match.Groups[1]));
                 if (deleting)
                 {
                     if (!File.Exists(file)) throw new FileNotFoundException("File Not Found.");
@@ -134,25 +136,25 @@ namespace SharePointStandIn
                 Send(response, 200, "application/octet-stream", File.ReadAllBytes(file));
                 return;
             }
-            if ((match = Regex.Match(path, @"/_api/web/GetFolderByServerRelativeUrl\('(.*?)'\)(?:/Files)+/add\(url='(.*?)'", RegexOptions.IgnoreCase)).Success)
+            if ((match = Regex.Match(path, @"/_api/web/GetFolderByServerRelativeUrl\(" + Literal + @"\)(?:/Files)+/add\(url=" + Literal, RegexOptions.IgnoreCase)).Success)
             {
-                var folder = Resolve(match.Groups[1].Value);
+                var folder = Resolve(Unquote(match.Groups[1]));
                 if (!Directory.Exists(folder)) throw new DirectoryNotFoundException("Folder Not Found.");
-                File.WriteAllBytes(Path.Combine(folder, match.Groups[2].Value), body);
-                var relative = "/" + match.Groups[1].Value.Trim('/') + "/" + match.Groups[2].Value;
-                Send(response, 200, "application/json", $"{{\"d\":{{\"Name\":\"{match.Groups[2].Value}\",\"ServerRelativeUrl\":\"{relative}\"}}}}");
+                File.WriteAllBytes(Path.Combine(folder, Unquote(match.Groups[2])), body);
+                var relative = "/" + Unquote(match.Groups[1]).Trim('/') + "/" + Unquote(match.Groups[2]);
+                Send(response, 200, "application/json", $"{{\"d\":{{\"Name\":\"{Unquote(match.Groups[2])}\",\"ServerRelativeUrl\":\"{relative}\"}}}}");
                 return;
             }
-            if ((match = Regex.Match(path, @"/_api/web/GetFolderByServerRelativeUrl\('(.*)'\)$", RegexOptions.IgnoreCase)).Success)
+            if ((match = Regex.Match(path, @"/_api/web/GetFolderByServerRelativeUrl\(" + Literal + @"\)$", RegexOptions.IgnoreCase)).Success)
             {
-                if (!Directory.Exists(Resolve(match.Groups[1].Value))) throw new DirectoryNotFoundException("Folder Not Found.");
-                SendFolder(response, match.Groups[1].Value);
+                if (!Directory.Exists(Resolve(Unquote(match.Groups[1])))) throw new DirectoryNotFoundException("Folder Not Found.");
+                SendFolder(response, Unquote(match.Groups[1]));
                 return;
             }
-            if ((match = Regex.Match(path, @"/_api/web/folders/add\(url='(.*)'\)$", RegexOptions.IgnoreCase)).Success)
+            if ((match = Regex.Match(path, @"/_api/web/folders/add\(url=" + Literal + @"\)$", RegexOptions.IgnoreCase)).Success)
             {
-                Directory.CreateDirectory(Resolve(match.Groups[1].Value));
-                SendFolder(response, match.Groups[1].Value);
+                Directory.CreateDirectory(Resolve(Unquote(match.Groups[1])));
+                SendFolder(response, Unquote(match.Groups[1]));
                 return;
             }
             if (path == "/_vti_bin/client.svc")
@@ -214,8 +216,10 @@ namespace SharePointStandIn
         {
             relative = "/" + relative.Trim('/');
             Send(response, 200, "application/json;odata=verbose", $"{{\"d\":{{\"Name\":\"{Path.GetFileName(relative)}\",\"ServerRelativeUrl\":\"{relative}\","
-                + $"\"Files\":{{\"__deferred\":{{\"uri\":\"{Url}/_api/web/GetFolderByServerRelativeUrl('{relative}')/Files\"}}}}}}}}");
+                + $"\"Files\":{{\"__deferred\":{{\"uri\":\"{Url}/_api/web/GetFolderByServerRelativeUrl('{Uri.EscapeDataString(relative.Replace("'", "''")).Replace("%2F", "/")}')/Files\"}}}}}}}}");
         }
+
+        private static string Unquote(Group literal) => literal.Value.Replace("''", "'");
 
         /// <summary>A server-relative path as a path in the folder; SharePoint's addresses are not case-sensitive.</summary>
         private string Resolve(string relative)

@@ -42,7 +42,7 @@ namespace ALVORIA.PluginSharepoint
                 using (var client = new PluginWebClient())
                 {
                     client.SetHeader("Authorization", "Bearer " + token);
-                    var fileUrl = siteFullUrl.TrimEnd('/') + "/_api/web/GetFileByServerRelativeUrl('" + Uri.UnescapeDataString(serverRelativePath) + "')/$value";
+                    var fileUrl = siteFullUrl.TrimEnd('/') + "/_api/web/GetFileByServerRelativeUrl('" + SPRestOperations.EscapeLiteral(serverRelativePath) + "')/$value";
                     trace?.Invoke("DownloadFileWithAdal", "File: " + fileUrl);
                     return new MemoryStream(client.DownloadData(fileUrl));
                 }
@@ -69,13 +69,16 @@ namespace ALVORIA.PluginSharepoint
             }
             catch (WebException wex) when ((wex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
             {
-                var challenge = wex.Response.Headers["WWW-Authenticate"] ?? string.Empty;
-                var uri = challenge.Split(',').Select(p => p.Trim()).FirstOrDefault(p => p.StartsWith("authorization_uri=", StringComparison.OrdinalIgnoreCase));
-                if (uri != null)
+                using (var response = wex.Response)
                 {
-                    uri = uri.Substring("authorization_uri=".Length).Trim('"');
-                    var end = uri.IndexOf("/oauth2/", StringComparison.OrdinalIgnoreCase);
-                    return end > 0 ? uri.Substring(0, end) : uri;
+                    var challenge = response.Headers["WWW-Authenticate"] ?? string.Empty;
+                    var uri = challenge.Split(',').Select(p => p.Trim()).FirstOrDefault(p => p.StartsWith("authorization_uri=", StringComparison.OrdinalIgnoreCase));
+                    if (uri != null)
+                    {
+                        uri = uri.Substring("authorization_uri=".Length).Trim('"');
+                        var end = uri.IndexOf("/oauth2/", StringComparison.OrdinalIgnoreCase);
+                        return end > 0 ? uri.Substring(0, end) : uri;
+                    }
                 }
             }
             throw new InvalidOperationException(siteFullUrl + " named no authority in a Bearer challenge");

@@ -207,7 +207,7 @@ namespace ALVORIA.PluginSharepoint
                 webRequest.CookieContainer = this.CookieContainer;
             }
 
-            if (Cookies != null)
+            if (Cookies?.Host != null)
             {
                 _tracer?.AppendLine("Using FedAuth");
                 try

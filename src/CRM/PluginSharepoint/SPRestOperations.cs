@@ -21,5 +21,13 @@ namespace ALVORIA.PluginSharepoint
             var digest = responseDoc.Descendants(ns + "FormDigestValue").First();
             return digest.Value;
         }
+
+        /// <summary>
+        /// A path or name as the content of a quoted literal in a REST address: its apostrophes doubled and the rest escaped, keeping the slashes.
+        /// </summary>
+        public static string EscapeLiteral(string inValue)
+        {
+            return Uri.EscapeDataString(Uri.UnescapeDataString(inValue).Replace("'", "''")).Replace("%2F", "/");
+        }
     }
 }
