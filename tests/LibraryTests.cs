@@ -171,6 +171,8 @@ namespace ALVORIA.Tests
             Assert.Equal(" x", new Uri("http://h/p?a=1&b=%20x").ParseQueryString()["b"]);
             Assert.Equal(new[] { "", "b=c" }, new[] { "flag", "a" }.Select(new Uri("http://h/p?flag&a=b=c").ParseQueryString().Get));
             Assert.Equal("abc", "abc".StringAsGuid().GuidAsString());
+            Assert.Throws<ArgumentOutOfRangeException>(() => "\u0101".StringAsGuid());
+            Assert.Equal("02012026-150405", new DateTime(2026, 1, 2, 15, 4, 5).Ticks.ToDbgDateTime());
             Assert.True(3.5m.IsNumber());
             Assert.False("3".IsNumber());
             Assert.Equal("ab", "abc".TrimToLength(2));
@@ -229,21 +231,22 @@ namespace ALVORIA.Tests
         {
             Assert.Equal("name eq 'a';2;x", new object[] { new Rest(), 2, "x" }.ToCSV(";"));
             Assert.Equal(string.Empty, new object[0].ToCSV());
+            Assert.Equal(string.Empty, new[] { "" }.ToCSV());
             Assert.Equal("1|4", new[] { 1, 2 }.ToCSV<int>(i => (i * i).ToString(), "|"));
             Assert.True("Abc".Eq("aBC"));
             Assert.False("Abc".Eq(null));
         }
 
         [Fact]
-        public void Serialization_helpers_copy_what_can_be_serialized_and_give_null_otherwise()
+        public void Serialization_helpers_copy_what_can_be_serialized_and_throw_otherwise()
         {
             var list = new List<int> { 1, 2 };
             Assert.Equal(list, (List<int>)list.Clone());
             Assert.NotSame(list, list.Clone());
-            Assert.Null(new Rest().Clone());
+            Assert.Throws<SerializationException>(() => new Rest().Clone());
             Assert.Equal(list, list.Serialize().Deserialize<List<int>>());
             Assert.Equal(list, list.ToBinaryBase64().FromBinaryBase64<List<int>>());
-            Assert.Null("not base64".FromBinaryBase64<List<int>>());
+            Assert.Throws<FormatException>(() => "not base64".FromBinaryBase64<List<int>>());
         }
 
         [Fact]
@@ -300,10 +303,14 @@ namespace ALVORIA.Tests
             var root = Registry.CurrentUser.CreateSubKey(@"Software\AlvoriaTests\" + Guid.NewGuid().ToString("N"));
             var source = root.CreateSubKey("source");
             source.SetValue("name", "value");
+            source.SetValue("path", "%ALVORIA_TEST_DIR%/x", RegistryValueKind.ExpandString);
             source.CreateSubKey("child").SetValue("count", 5, RegistryValueKind.DWord);
 
             Assert.True(root.Copy("source", "copy"));
             Assert.Equal(5, root.OpenSubKey(@"copy\child").GetValue("count"));
+            Assert.Equal("%ALVORIA_TEST_DIR%/x", root.OpenSubKey("copy").GetValue("path", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+            Assert.False(root.Copy("missing", "empty"));
+            Assert.Null(root.OpenSubKey("empty"));
             Assert.True(root.Rename("copy", "renamed"));
             Assert.Null(root.OpenSubKey("copy"));
             Assert.Equal("value", root.OpenSubKey("renamed").GetValue("name"));

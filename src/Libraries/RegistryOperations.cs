@@ -13,9 +13,12 @@ namespace Microsoft.Win32
        // copies inSourceKey and its parameters into newKeyName
        public static bool Copy( this RegistryKey inSource, string inSourceKey, string newKeyName)
        {
-          RegistryKey newkey = inSource.CreateSubKey(newKeyName);
-          RegistryKey sourcekey = inSource.OpenSubKey(inSourceKey);
-          RecurseCopyKey(sourcekey, newkey);
+          using (RegistryKey sourcekey = inSource.OpenSubKey(inSourceKey))
+          {
+             if (sourcekey == null) return false;
+             using (RegistryKey newkey = inSource.CreateSubKey(newKeyName))
+                RecurseCopyKey(sourcekey, newkey);
+          }
           return true;
        }
 
@@ -24,7 +27,7 @@ namespace Microsoft.Win32
           //copy all the values:
           foreach (string valueName in sourceKey.GetValueNames())
           {
-             object objValue = sourceKey.GetValue(valueName);
+             object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
              RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
              destinationKey.SetValue(valueName, objValue, valKind);
           }
@@ -32,9 +35,9 @@ namespace Microsoft.Win32
           //recursively copy the subkeys given:
           foreach (string sourceSubKeyName in sourceKey.GetSubKeyNames())
           {
-             RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
-             RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
-             RecurseCopyKey(sourceSubKey, destSubKey);
+             using (RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName))
+             using (RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName))
+                RecurseCopyKey(sourceSubKey, destSubKey);
           }
        }
     }

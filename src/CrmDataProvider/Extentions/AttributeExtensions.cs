@@ -36,9 +36,7 @@ namespace System
 					return formatter.Deserialize(ms);
 				}
 			}
-			catch { }
-
-			return null;
+			catch { throw; }
 		}
 
 		public static string ToBinaryBase64(this object inSource)
@@ -63,9 +61,7 @@ namespace System
 				}
 			}
 			catch (Exception)
-			{ }
-
-			return default(T);
+			{ throw; }
 		}
 
 		public static TValue GetAttributeValue<TAttribute, TValue>(this Type type, Func<TAttribute, TValue> valueSelector)

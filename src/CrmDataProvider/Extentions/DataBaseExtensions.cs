@@ -14,7 +14,7 @@ namespace System.Data.Common
 					return (DbParameter)method.Invoke(parent, new object[] { parameterName, value });
 			}
 			catch (Exception)
-			{ }
+			{ throw; }
 			return null;
 		}
 	}

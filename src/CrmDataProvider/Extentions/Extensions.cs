@@ -50,7 +50,7 @@ namespace System
         {
             string aggregateString = string.Empty;
 
-            if (str.Length > 16)
+            if (str.Length > 16 || str.Any(chr => chr > 0xFF))
                 throw new ArgumentOutOfRangeException("String can not be interpreted as as Guid");
 
             foreach (var chr in str)
@@ -169,7 +169,7 @@ namespace System
 
         public static string ToDbgDateTime(this long baseValue)
         {
-            return new System.DateTime(baseValue).ToString("ddMMyyyy-hhmmss");
+            return new System.DateTime(baseValue).ToString("ddMMyyyy-HHmmss");
         }
 
         public static string TrimToLength(this string str, int maxLength)

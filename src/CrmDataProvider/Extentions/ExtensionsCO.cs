@@ -43,7 +43,7 @@ namespace System.Linq
 				else
 					sb.Append(item + inSeperator);
 			}
-			if (inSeperator != null && sb.Length > inSeperator.Length) sb.Remove(sb.Length - inSeperator.Length, inSeperator.Length);
+			if (inSeperator != null && sb.Length >= inSeperator.Length) sb.Remove(sb.Length - inSeperator.Length, inSeperator.Length);
 
 			return sb.ToString();
 		}
@@ -54,7 +54,7 @@ namespace System.Linq
 			foreach (T item in source)
 				sb.Append(inPredicate(item) + inSeperator);
 
-			if (inSeperator != null && sb.Length > inSeperator.Length) sb.Remove(sb.Length - inSeperator.Length, inSeperator.Length);
+			if (inSeperator != null && sb.Length >= inSeperator.Length) sb.Remove(sb.Length - inSeperator.Length, inSeperator.Length);
 
 			return sb.ToString();
 		}
