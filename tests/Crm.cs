@@ -70,10 +70,16 @@ namespace ALVORIA.Tests
         /// <summary>The manager the plug-ins get, for a product of this CRM.</summary>
         public ExtractionManagement.ExtractionPluginManagement Manager(string product = "RTB.Configuration")
         {
-            var trace = new TextTracingService(Trace);
-            var manager = new ExtractionManagement.ExtractionPluginManagement(new PluginServiceProvider(new RemoteExecutionContext { Depth = 1 }, trace, new ServiceFactory(Store, trace, 1)));
+            var manager = new ExtractionManagement.ExtractionPluginManagement(Provider(new RemoteExecutionContext { Depth = 1 }));
             manager.ProductName = product;
             return manager;
+        }
+
+        /// <summary>What CRM hands a plug-in: the context, tracing to Trace, and this CRM's services.</summary>
+        public PluginServiceProvider Provider(IPluginExecutionContext context)
+        {
+            var trace = new TextTracingService(Trace);
+            return new PluginServiceProvider(context, trace, new ServiceFactory(Store, trace, 1));
         }
 
         /// <summary>A SharePoint link as an extracted record's body holds it (base64 of UTF-16 text, the address after "-----").</summary>

@@ -108,8 +108,7 @@ namespace ALVORIA.Tests
     {
         private static void RunWorker(Crm crm, RemoteExecutionContext context, Action<WorkerPlugin> job)
         {
-            var trace = new TextTracingService(crm.Trace);
-            new WorkerPlugin(new PluginServiceProvider(context, trace, new ServiceFactory(crm.Store, trace, 1)), job);
+            new WorkerPlugin(crm.Provider(context), job);
         }
 
         [Fact]

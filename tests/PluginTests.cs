@@ -72,8 +72,7 @@ namespace ALVORIA.Tests
         {
             using (var crm = new Crm())
             {
-                var trace = new TextTracingService(crm.Trace);
-                var error = Assert.ThrowsAny<Exception>(() => new PostRetrieveAnnotation().Execute(new PluginServiceProvider(null, trace, new ServiceFactory(crm.Store, trace, 1))));
+                var error = Assert.ThrowsAny<Exception>(() => new PostRetrieveAnnotation().Execute(crm.Provider(null)));
                 Assert.Contains("Unable to initialize Plugin Context", error.ToString());
             }
         }

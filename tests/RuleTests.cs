@@ -1,5 +1,4 @@
 using ALVORIA.Configuration;
-using CrmHost;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using System;
@@ -68,8 +67,7 @@ namespace ALVORIA.Tests
                 Assert.Null(including["DefaultBlobContainer"]);
                 Assert.Equal(7, including.GetValue("RetrieveMultipleThreshold", 7));
 
-                var trace = new TextTracingService(crm.Trace);
-                Assert.False(new FailingFilterManagement(new PluginServiceProvider(new RemoteExecutionContext(), trace, new ServiceFactory(crm.Store, trace, 1))) { ProductName = "AEP" }.HasSettings);
+                Assert.False(new FailingFilterManagement(crm.Provider(new RemoteExecutionContext())) { ProductName = "AEP" }.HasSettings);
             }
         }
 

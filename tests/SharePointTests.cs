@@ -17,15 +17,21 @@ namespace ALVORIA.Tests
     {
         public SharePointFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Server = new SharePointServer(port, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), "spuser", "sppassword", "spclient", "spsecret");
+            Server = new SharePointServer(FreePort(), Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), "spuser", "sppassword", "spclient", "spsecret");
             Server.Start();
         }
 
         public SharePointServer Server { get; }
+
+        /// <summary>A port nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         /// <summary>Puts a file into the stand-in's folder and gives its address.</summary>
         public string Put(string name, string content)
@@ -150,17 +156,7 @@ namespace ALVORIA.Tests
             Assert.False(unreachable.UploadFileToSharepoint("/Shared Documents/a.txt", new byte[1]).Item1);
         }
 
-        /// <summary>The address of a port nothing listens on.</summary>
-        private static string Unreachable
-        {
-            get
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                probe.Stop();
-                return "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            }
-        }
+        private static string Unreachable => "http://127.0.0.1:" + SharePointFixture.FreePort();
 
         [Fact]
         public void A_failed_site_lookup_is_the_cause_in_the_trace()

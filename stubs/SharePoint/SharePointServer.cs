@@ -138,23 +138,26 @@ namespace SharePointStandIn
             }
             if ((match = Regex.Match(path, @"/_api/web/GetFolderByServerRelativeUrl\(" + Literal + @"\)(?:/Files)+/add\(url=" + Literal, RegexOptions.IgnoreCase)).Success)
             {
-                var folder = Resolve(Unquote(match.Groups[1]));
+                string folderPath = Unquote(match.Groups[1]), name = Unquote(match.Groups[2]);
+                var folder = Resolve(folderPath);
                 if (!Directory.Exists(folder)) throw new DirectoryNotFoundException("Folder Not Found.");
-                File.WriteAllBytes(Path.Combine(folder, Unquote(match.Groups[2])), body);
-                var relative = "/" + Unquote(match.Groups[1]).Trim('/') + "/" + Unquote(match.Groups[2]);
-                Send(response, 200, "application/json", $"{{\"d\":{{\"Name\":\"{Unquote(match.Groups[2])}\",\"ServerRelativeUrl\":\"{relative}\"}}}}");
+                File.WriteAllBytes(Path.Combine(folder, name), body);
+                var relative = "/" + folderPath.Trim('/') + "/" + name;
+                Send(response, 200, "application/json", $"{{\"d\":{{\"Name\":\"{name}\",\"ServerRelativeUrl\":\"{relative}\"}}}}");
                 return;
             }
             if ((match = Regex.Match(path, @"/_api/web/GetFolderByServerRelativeUrl\(" + Literal + @"\)$", RegexOptions.IgnoreCase)).Success)
             {
-                if (!Directory.Exists(Resolve(Unquote(match.Groups[1])))) throw new DirectoryNotFoundException("Folder Not Found.");
-                SendFolder(response, Unquote(match.Groups[1]));
+                var relative = Unquote(match.Groups[1]);
+                if (!Directory.Exists(Resolve(relative))) throw new DirectoryNotFoundException("Folder Not Found.");
+                SendFolder(response, relative);
                 return;
             }
             if ((match = Regex.Match(path, @"/_api/web/folders/add\(url=" + Literal + @"\)$", RegexOptions.IgnoreCase)).Success)
             {
-                Directory.CreateDirectory(Resolve(Unquote(match.Groups[1])));
-                SendFolder(response, Unquote(match.Groups[1]));
+                var relative = Unquote(match.Groups[1]);
+                Directory.CreateDirectory(Resolve(relative));
+                SendFolder(response, relative);
                 return;
             }
             if (path == "/_vti_bin/client.svc")
